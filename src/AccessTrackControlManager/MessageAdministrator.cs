@@ -1,0 +1,13 @@
+using System;
+using NetworkServerComunication;
+using TCP_Messages;
+
+namespace AccessTrackControlManager
+{
+    public struct MessageAdministrator
+    {
+        public TCPServer.StateObject adminUser;
+        public ClientToServerMessages.CommandType messageType;
+        public DateTime lastMessage;
+    }
+}
