@@ -8,16 +8,9 @@ using AccessLogic;
 using AccessLogic.AccessDevices;
 using PanelDeviceConnection;
 using ThermalDotNet;
-using AccessLogic.AccessNetworkServer;
 using AccessLogic.AccessEntities;
 using TCP_Messages.ServerToClientMessages;
 using TCP_Messages.ClientToServerMessages;
-using TCP_Messages.MessagesDefinition;
-using PanelDeviceConnection.PanelDevicesCards;
-using PanelDeviceConnection.PanelIOCards;
-using PanelDeviceConnection.PanelInputCards;
-using PanelDeviceConnection.PanelOutputCards;
-using PanelDeviceConnection.PanelCardsModels;
 using log4net;
 
 

@@ -1,7 +1,6 @@
 using DeviceConnections;
 using System.Windows.Forms;
 using AccessLogic;
-using AccessLogic.Presence;
 using PanelDeviceConnection;
 using System.Timers;
 using SupremaServer;
@@ -9,7 +8,6 @@ using System.Net.Sockets;
 using log4net;
 using VirdiServer;
 using NetworkServerComunication;
-using ThermalDotNet.ESPositec;
 
 namespace AccessTrackControlManager
 {

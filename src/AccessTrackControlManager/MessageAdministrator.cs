@@ -1,6 +1,7 @@
 using System;
 using NetworkServerComunication;
 using TCP_Messages;
+using ClientToServerMessages = TCP_Messages.ClientToServerMessages;
 
 namespace AccessTrackControlManager
 {

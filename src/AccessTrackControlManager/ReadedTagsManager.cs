@@ -4,7 +4,6 @@ using DeviceConnections;
 using AccessLogic;
 using System.Timers;
 using System.Configuration;
-using AccessLogic.Presence;
 
 namespace AccessTrackControlManager
 {

@@ -11,7 +11,6 @@ using System.Data;
 using AccessLogic.AccessDevices;
 using AccessLogic.AccessEntities;
 using log4net;
-using AccessLogic.AccessPanels;
 using TCP_Messages;
 using TCP_Messages.ServerToClientMessages;
 namespace AccessTrackControlManager

@@ -8,11 +8,7 @@ using log4net;
 using AccessLogic;
 using AccessLogic.AccessEntities;
 using AccessLogic.AccessDevices;
-using AccessLogic.SystemAccessLogs;
 using AccessLogic.AccessCore;
-using AccessLogic.AccessRelays;
-using AccessLogic.AccessControl;
-using AccessLogic.CardFormats;
 
 using DeviceConnections;
 using TCP_Messages.ServerToClientMessages;

@@ -11,14 +11,13 @@ using TCP_Messages;
 using System.Windows.Forms;
 using log4net;
 using log4net.Config;
-using supremaServer;
+using SupremaServer;
 
 using System.Configuration;
 using PanelDeviceConnection;
 using AccessLogic;
 using System.Net;
 using NetworkServerComunication;
-using AccessLogic.AccessEntities.credentials;
 
 namespace AccessTrackControlManager
 {
