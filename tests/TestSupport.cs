@@ -26,7 +26,9 @@ namespace Tests
     {
         private readonly TcpListener _listener = new TcpListener(IPAddress.Loopback, 0);
         private readonly BlockingCollection<string> _lines = new BlockingCollection<string>();
+        private readonly SemaphoreSlim _connections = new SemaphoreSlim(0);
         private readonly ManualResetEventSlim _connected = new ManualResetEventSlim();
+        private readonly ManualResetEventSlim _closed = new ManualResetEventSlim();
         private TcpClient _client;
         private StreamWriter _writer;
 
@@ -44,6 +46,24 @@ namespace Tests
         public bool WaitConnected(int milliseconds = 5000)
         {
             return _connected.Wait(milliseconds);
+        }
+
+        /// <summary>Waits for the server to open a (new) connection to the terminal.</summary>
+        public bool WaitNewConnection(int milliseconds = 5000)
+        {
+            return _connections.Wait(milliseconds);
+        }
+
+        /// <summary>Waits for the server to close the terminal's connection.</summary>
+        public bool WaitClosed(int milliseconds = 5000)
+        {
+            return _closed.Wait(milliseconds);
+        }
+
+        /// <summary>Closes the connection as a terminal that goes away.</summary>
+        public void Drop()
+        {
+            _client.Close();
         }
 
         public void Send(string line)
@@ -81,10 +101,26 @@ namespace Tests
         {
             try
             {
-                _client = _listener.AcceptTcpClient();
-                _writer = new StreamWriter(_client.GetStream(), new UTF8Encoding(false));
-                _connected.Set();
-                StreamReader reader = new StreamReader(_client.GetStream(), Encoding.UTF8);
+                while (true)
+                {
+                    _client = _listener.AcceptTcpClient();
+                    _writer = new StreamWriter(_client.GetStream(), new UTF8Encoding(false));
+                    _closed.Reset();
+                    _connected.Set();
+                    _connections.Release();
+                    new Thread(Read) { IsBackground = true }.Start(_client);
+                }
+            }
+            catch (Exception)
+            {
+            }
+        }
+
+        private void Read(object client)
+        {
+            try
+            {
+                StreamReader reader = new StreamReader(((TcpClient)client).GetStream(), Encoding.UTF8);
                 string line;
                 while ((line = reader.ReadLine()) != null)
                 {
@@ -94,6 +130,7 @@ namespace Tests
             catch (Exception)
             {
             }
+            _closed.Set();
         }
     }
 
