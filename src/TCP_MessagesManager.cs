@@ -559,7 +559,7 @@ namespace AccessTrackControlManager
                     string timezoneId = _data1[1].ToString();
                     TCP_Messages.ServerToClientMessages.UserTimezoneStatus_SC _settZoneU = null;
 
-                    List<String> deviceIDS = _deviceManager.SetUserSchedule(enrollNumber, timezoneId);
+                    List<String> deviceIDS = _deviceManager.SetUserSchedule(timezoneId, enrollNumber);
 
                     foreach (string devID in deviceIDS)
                     {

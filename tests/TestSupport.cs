@@ -261,6 +261,18 @@ namespace Tests
             }
         }
 
+        /// <summary>Sets an appSettings value of the running configuration (null removes it).</summary>
+        public static void Setting(string name, string value)
+        {
+            object system = typeof(System.Configuration.ConfigurationManager).GetProperty("ConfigurationSystem", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+            System.Configuration.Configuration configuration = (System.Configuration.Configuration)system.GetType().GetProperty("Configuration", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(system);
+            configuration.AppSettings.Settings.Remove(name);
+            if (value != null)
+            {
+                configuration.AppSettings.Settings.Add(name, value);
+            }
+        }
+
         public static object Field(object owner, string name)
         {
             return owner.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(owner);

@@ -303,15 +303,17 @@ namespace AccessTrackControlManager
                     {
                         timezones.Clear();
                         String idTZ = destz.GetFirstDeviceRestrictTimezone(device.IdDevice);
+                        AccessTimeZone timezone = new AccessTimeZone();
 
-                        if (idTZ != new Guid().ToString())
+                        if (idTZ != "0" && idTZ != "-1")
                         {
-                            timezones.Add(idTZ);
+                            timezone.LoadAccessTimeZone(idTZ);
                         }
                         else
                         {
-                            timezones.Add(idTimezone);
+                            timezone.LoadAccessTimeZone(idTimezone);
                         }
+                        timezones.Add(timezone.NumberTimeZones);
 
                         if (device.TimeTrackDeviceType == DeviceConnection.TimeTrackDevicesType.MC160
                             || device.TimeTrackDeviceType == DeviceConnection.TimeTrackDevicesType.MC260
