@@ -336,6 +336,9 @@ namespace AccessTrackControlManager
                 }
                
                 _deviceDigitalInputs[e.IdDevice] = CopyHash(e.DigitalInputs);
+                PrepareManualOpenning(e.IdDevice, e.CommonIdDevice);
+                TryStopSirene(e.IdDevice, e.DigitalInputs);
+                TryPlayEmergencyDoor(e.IdDevice, e.DigitalInputs);
 
             }
             catch (Exception ex)
