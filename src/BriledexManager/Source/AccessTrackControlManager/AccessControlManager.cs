@@ -100,12 +100,14 @@ namespace AccessTrackControlManager
             _tcpManager.StopTCPServer();
             _tcpManager = new TCP_MessagesManager(_tcpPort, this);
             _tcpManager.DeviceManager = _deviceManager;
+            _deviceManager.TCP_Manager = _tcpManager;
         }
 
         public void ReconnectDevices()
         {
             _deviceManager.DisconnectAllDevices();
             _deviceManager = new DeviceManager(_acTrack);
+            _tcpManager.DeviceManager = _deviceManager;
             _deviceManager.TCP_Manager = _tcpManager;
         }
 
