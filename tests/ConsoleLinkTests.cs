@@ -35,7 +35,7 @@ namespace Tests
         public void BroadcastsReachEveryConsoleUntilItLeaves()
         {
             _first.Command(CommandType.GetStatusDevice, "door");
-            Assert.NotNull(_first.Receive<StatusDevice_SC>());
+            Assert.True(_first.Receive<StatusDevice_SC>().Status);
             _terminal.Send("door opened 3");
             Assert.True(_first.Receive<DoorStatus_SC>().Opened);
             DoorStatus_SC second = _second.Receive<DoorStatus_SC>();

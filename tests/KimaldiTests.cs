@@ -114,12 +114,18 @@ namespace Tests
             service.Start();
             new Thread(() =>
             {
-                while (service.IsListening)
+                try
                 {
-                    HttpListenerContext context = service.GetContext();
-                    byte[] answer = Encoding.ASCII.GetBytes(context.Request.QueryString["number"] == "1001" ? "true" : "false");
-                    context.Response.OutputStream.Write(answer, 0, answer.Length);
-                    context.Response.Close();
+                    while (service.IsListening)
+                    {
+                        HttpListenerContext context = service.GetContext();
+                        byte[] answer = Encoding.ASCII.GetBytes(context.Request.QueryString["number"] == "1001" ? "true" : "false");
+                        context.Response.OutputStream.Write(answer, 0, answer.Length);
+                        context.Response.Close();
+                    }
+                }
+                catch (Exception)
+                {
                 }
             }) { IsBackground = true }.Start();
             Server.Setting("validateExternal", "true");

@@ -219,6 +219,11 @@ namespace Tests
     /// </summary>
     public sealed class Server : IDisposable
     {
+        static Server()
+        {
+            ThreadPool.SetMinThreads(32, 32);
+        }
+
         public Server()
         {
             Port = FreePort();

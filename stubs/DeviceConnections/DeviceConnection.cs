@@ -6,6 +6,7 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Globalization;
+using System.Net;
 using System.Net.Sockets;
 using System.Text;
 using System.Threading;
@@ -260,7 +261,8 @@ namespace DeviceConnections
                 TcpClient client = new TcpClient(AddressFamily.InterNetwork);
                 try
                 {
-                    IAsyncResult result = client.BeginConnect(Ip, Port, null, null);
+                    IPAddress address;
+                    IAsyncResult result = IPAddress.TryParse(Ip, out address) ? client.BeginConnect(address, Port, null, null) : client.BeginConnect(Ip, Port, null, null);
                     if (!result.AsyncWaitHandle.WaitOne(ConnectTimeoutMs))
                     {
                         throw new TimeoutException("Connection to " + Ip + ":" + Port + " timed out");
