@@ -180,7 +180,7 @@ namespace AccessLogic.AccessEntities
         /// Gets whether a moviment of the person ("idEmployees" or "idVisitors") lies within the duplicate window
         /// (parameter timeBetweenMovs seconds) around the date.
         /// </summary>
-        public static bool HasMovimentNear(string personColumn, string idPerson, DateTime date)
+        protected static bool HasMovimentNear(string personColumn, string idPerson, DateTime date)
         {
             int window = new Parameters().timeBetweenMovs;
             return DataBase.Query("SELECT 1 FROM Moviments WHERE " + personColumn + " = @p0 AND date >= @p1 AND date <= @p2",
