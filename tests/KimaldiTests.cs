@@ -6,6 +6,7 @@ using System.Text;
 using System.Threading;
 using AccessLogic;
 using AccessLogic.AccessCore;
+using CommandType = TCP_Messages.ClientToServerMessages.CommandType;
 using TCP_Messages.ServerToClientMessages;
 using Xunit;
 
@@ -208,6 +209,8 @@ namespace Tests
         public void SireneAndEmergencyDoorActOnTheirSensors()
         {
             Server.Setting("emergencyDoorIdDevice", "kc");
+            log4net.Appender.MemoryAppender log = new log4net.Appender.MemoryAppender();
+            log4net.Config.BasicConfigurator.Configure(log);
             try
             {
                 AdminConsole console = Start();
@@ -218,10 +221,14 @@ namespace Tests
                 DoorStatus_SC emergency = console.Receive<DoorStatus_SC>();
                 Assert.Equal("kc", emergency.IdDoor);
                 Assert.True(emergency.Opened);
+                console.Command(CommandType.GetStatusDevice, "kc");
+                Assert.True(console.Receive<StatusDevice_SC>().Status);
                 Assert.Equal("relay 4 off", _controller.WaitLine("relay 4", 8000));
+                Assert.Contains(log.GetEvents(), logged => logged.RenderedMessage == "Cannot play sound emergency.wav");
             }
             finally
             {
+                log4net.LogManager.GetRepository().ResetConfiguration();
                 Server.Setting("emergencyDoorIdDevice", null);
             }
         }

@@ -251,6 +251,7 @@ namespace AccessLogic.AccessEntities
             {
                 using (System.Media.SoundPlayer player = new System.Media.SoundPlayer(System.IO.Path.Combine(directory ?? string.Empty, _sound.SoundFile)))
                 {
+                    player.Load();
                     player.Play();
                 }
             }
