@@ -49,9 +49,9 @@ namespace AccessTrackControlManager
                 _tpcServer.Listen();
 
             }
-            catch
+            catch (Exception ex)
             {
-
+                _log.Log.Error("StartTCPServer: cannot listen on port " + _tcpPort, ex);
             }
 
         }
@@ -748,6 +748,16 @@ namespace AccessTrackControlManager
 
         private bool CanCommandDevice(string deviceID, TCPServer.StateObject adminUser, TCP_Messages.ClientToServerMessages.CommandType messageType)
         {
+            lock (_deviceOwners.SyncRoot)
+            {
+                if (_deviceOwners.ContainsKey(deviceID) && ((MessageAdministrator)_deviceOwners[deviceID]).adminUser != adminUser)
+                {
+                    return false;
+                }
+
+                _deviceOwners[deviceID] = BuidMessageAdmin(adminUser, messageType);
+            }
+
             return true;
 
         }
@@ -839,7 +849,7 @@ namespace AccessTrackControlManager
 
                 }
 
-                if (OfflineMoviments.Rows.Count == 0)
+                if (OfflineMoviments.Rows.Count == 0 || offM == null || !offM.EndOfList)
                 {
                     offM = new TCP_Messages.ServerToClientMessages.OfflineMoviments_SC(-1, 0, 0, "0", DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"), true, "-1", "-1", "-1");
 
@@ -980,6 +990,11 @@ namespace AccessTrackControlManager
 
             }
 
+            if (user == null || !user.EndOfList)
+            {
+                user = new TCP_Messages.ServerToClientMessages.UsersOnTerminal_SC(-1, string.Empty, "0", 1, false, string.Empty, new DataTable(), true, -1, new DataTable());
+                _tpcServer.Send(adminUser.Socket, user.GetByteListFromObject(devType));
+            }
 
         }
 

@@ -42,6 +42,14 @@ namespace Tests
             Assert.Equal("3", second.IdDoor);
             Assert.Equal("door", second.DeviceID);
 
+            _first.Command(CommandType.GrantAccess, "door|1");
+            Assert.Equal("relay 1 open 5", _terminal.WaitLine("relay"));
+            _second.Command(CommandType.GrantAccess, "door|2");
+            Assert.Null(_terminal.WaitLine("relay", 1000));
+            _server.Manager.ReleaseAllDevices();
+            _second.Command(CommandType.GrantAccess, "door|2");
+            Assert.Equal("relay 2 open 5", _terminal.WaitLine("relay"));
+
             _second.Dispose();
             _first.Command(CommandType.ReleaseAllDevices, "");
             _first.Command(CommandType.ServerRestart, "");
@@ -89,6 +97,14 @@ namespace Tests
         public void BytesThatAreNoMessageAreLoggedAndTheServerKeepsServing()
         {
             _first.SendBytes(new byte[] { 1, 2, 3, 4, 5 });
+            byte[] noMessage;
+            using (System.IO.MemoryStream stream = new System.IO.MemoryStream())
+            {
+                new System.Runtime.Serialization.Formatters.Binary.BinaryFormatter().Serialize(stream, new System.Collections.ArrayList());
+                noMessage = stream.ToArray();
+            }
+            Assert.Throws<System.Runtime.Serialization.SerializationException>(() => new MessageType_CS().GetMessageType(noMessage));
+            Assert.Throws<System.Runtime.Serialization.SerializationException>(() => new CommandMessage_CS().GetObjectFromBytes(noMessage));
             _first.Command(CommandType.GetStatusDevice, "door");
             Assert.True(_first.Receive<StatusDevice_SC>().Status);
         }

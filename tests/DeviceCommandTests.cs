@@ -89,6 +89,12 @@ namespace Tests
                 Assert.Equal(new[] { false, false, true }, movs.Select(m => m.EndOfList));
             }
             Assert.Equal(3, DataBase.Query("SELECT * FROM MovimentsFromDevice WHERE idDevices = 'ZKSoftware'").Rows.Count);
+            terminal.Send("verify 1234567890 1 1");
+            System.Threading.Thread.Sleep(500);
+            _console.Command(CommandType.GetOffLineLog, "ZKSoftware");
+            OfflineMoviments_SC end = _console.ReceiveUntil<OfflineMoviments_SC>(m => m.EndOfList).Last();
+            Assert.Equal(-1, end.EnrollNumber);
+            Assert.True(end.EndOfList);
 
             _console.Command(CommandType.GetOffLineLog, "nothing");
             Assert.Equal(-1, _console.Receive<OfflineMoviments_SC>().EnrollNumber);

@@ -33,6 +33,18 @@ namespace Tests
                     Assert.NotEmpty(down.LastErrorString);
                     Assert.False(disabled.WaitConnected(500));
                     Assert.False(server.Devices.DeviceList.ContainsKey("off"));
+
+                    log4net.Appender.MemoryAppender log = new log4net.Appender.MemoryAppender();
+                    log4net.Config.BasicConfigurator.Configure(log);
+                    try
+                    {
+                        new AccessTrackControlManager.TCP_MessagesManager(listening.Port, server.Manager);
+                        Assert.Contains(log.GetEvents(), logged => logged.RenderedMessage == "StartTCPServer: cannot listen on port " + listening.Port);
+                    }
+                    finally
+                    {
+                        log4net.LogManager.GetRepository().ResetConfiguration();
+                    }
                 }
             }
         }

@@ -102,6 +102,9 @@ namespace Tests
                 _console.Command(CommandType.GetUsersOnTerminal, "zk;0");
                 Assert.Equal(new[] { 1, 900 }, _console.ReceiveUntil<UsersOnTerminal_SC>(u => u.EnrollNumber == 900).Select(u => u.EnrollNumber));
                 Assert.Equal(50L, DataBase.Query("SELECT number FROM EmployeesToDelete").Rows[0]["number"]);
+                Device("zk").SetUserInfo(990, "", "", 0, true, "0", true, "");
+                _console.Command(CommandType.GetUsersOnTerminal, "zk;0");
+                Assert.Equal(new[] { 1, 900, -1 }, _console.ReceiveUntil<UsersOnTerminal_SC>(u => u.EndOfList).Select(u => u.EnrollNumber));
             }
             finally
             {

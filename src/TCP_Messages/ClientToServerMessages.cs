@@ -70,7 +70,7 @@ namespace TCP_Messages.ClientToServerMessages
 
             using (MemoryStream stream = new MemoryStream(data))
             {
-                message = new BinaryFormatter().Deserialize(stream);
+                message = new BinaryFormatter { Binder = new MessageBinder() }.Deserialize(stream);
             }
 
             if (message is CommandMessage_CS)

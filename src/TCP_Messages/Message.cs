@@ -1,5 +1,7 @@
 using System;
+using System.Data;
 using System.IO;
+using System.Runtime.Serialization;
 using System.Runtime.Serialization.Formatters.Binary;
 
 namespace TCP_Messages
@@ -39,7 +41,7 @@ namespace TCP_Messages
 
             using (MemoryStream stream = new MemoryStream(data))
             {
-                return (T)new BinaryFormatter().Deserialize(stream);
+                return (T)new BinaryFormatter { Binder = new MessageBinder() }.Deserialize(stream);
             }
         }
 
@@ -51,5 +53,28 @@ namespace TCP_Messages
         }
 
         #endregion
+    }
+
+    /// <summary>
+    /// Lets the formatter build only the message classes and the tables they carry from received bytes.
+    /// </summary>
+    internal sealed class MessageBinder : SerializationBinder
+    {
+        /// <summary>
+        /// Returns the type of a message member; any other type throws before an object of it is built.
+        /// </summary>
+        public override Type BindToType(string assemblyName, string typeName)
+        {
+            Type type = typeName == typeof(DataTable).FullName ? typeof(DataTable)
+                : typeName == typeof(Version).FullName ? typeof(Version)
+                : typeName.StartsWith("TCP_Messages.") ? typeof(MessageBinder).Assembly.GetType(typeName, false) : null;
+
+            if (type != null)
+            {
+                return type;
+            }
+
+            throw new SerializationException("Not a message type: " + typeName);
+        }
     }
 }
