@@ -73,10 +73,12 @@ namespace Tests
             Assert.Equal("Anónimo", console.Receive<OnlineMoviments_SC>().Name);
         }
 
-        [Fact]
-        public void FingerprintAndCodeAsksForThePassword()
+        [Theory]
+        [InlineData("ControlCardKimaldi")]
+        [InlineData("ControlCardKimaldiKeyboard")]
+        public void FingerprintAndCodeAsksForThePassword(string type)
         {
-            Server.Sql("UPDATE Devices SET deviceType = 'ControlCardKimaldiKeyboard', autenticationType = 'FingerprintPass'");
+            Server.Sql("UPDATE Devices SET type = @p0, deviceType = 'ControlCardKimaldiKeyboard', autenticationType = 'FingerprintPass'", type);
             Start();
             _controller.Send("key Cancel");
             _controller.Send("card 555000 1");
@@ -146,10 +148,12 @@ namespace Tests
             }
         }
 
-        [Fact]
-        public void AKeyboardReaderChecksNumberAndPassword()
+        [Theory]
+        [InlineData("ControlCardKimaldi")]
+        [InlineData("ControlCardKimaldiKeyboard")]
+        public void AKeyboardReaderChecksNumberAndPassword(string type)
         {
-            Server.Sql("UPDATE Devices SET deviceType = 'ControlCardKimaldiKeyboard', autenticationType = 'User_Password'");
+            Server.Sql("UPDATE Devices SET type = @p0, deviceType = 'ControlCardKimaldiKeyboard', autenticationType = 'User_Password'", type);
             Start();
             foreach (string key in new[] { "1", "Enter", "1", "2", "3", "4", "Enter" })
             {

@@ -261,6 +261,7 @@ namespace AccessTrackControlManager
                         _devicesKeyManagers.Add(devConn.IdDevice, keyManag);
                     }
 
+                    _deviceList.Add(devConn.IdDevice, devConn);
                     RegisterEvents(devConn, devType);
 
                     #endregion                 
