@@ -154,6 +154,9 @@ namespace Tests
             Assert.Equal("Saída", console.Receive<OnlineMoviments_SC>().MovimentType);
             terminal.Send("log 900 0 1");
             Assert.NotNull(console.Receive<OnlineMoviments_SC>(m => m.Number == "900"));
+            terminal.Send("log 902 0 109");
+            Assert.Equal("Acesso Negado", console.Receive<OnlineMoviments_SC>(m => m.Number == "902").MovimentType);
+            Assert.Equal(Parameters.oidMovimentsTypeAccessDenied, Moviments("idVisitors", "v3").Rows[0]["movimentType"]);
             Assert.Equal(new[] { Parameters.oidMovimentsTypeEntryWork, Parameters.oidMovimentsTypeExitWork },
                 Moviments("idEmployees", "e1").Rows.Cast<DataRow>().Select(r => r["movimentType"].ToString()));
             Assert.Equal(1, Moviments("idVisitors", "v1").Rows.Count);

@@ -390,8 +390,11 @@ namespace AccessTrackControlManager
                     DataTable dtVisitors = visitors.GetVisitorFromNumber(e.EnrollNumber);
                     if (dtVisitors != null && dtVisitors.Rows.Count > 0)
                     {
+                        string typeAccess = Parameters.oidMovimentsTypeAccessGranted;
                         if (e.VerifyMethod == 109 || e.VerifyMethod == 111 || e.VerifyMethod == 120) // device close on entry
                         {
+                            tipoMovimento = "Acesso Negado";
+                            typeAccess = Parameters.oidMovimentsTypeAccessDenied;
                             _acTrack.AccessLogger.Debug("Denied access: Check if device is right.");
                             //Verificar se o device onde deu entrada é o device certo e se não for acionar a porta
                             Schedules schedules = new Schedules();
@@ -429,6 +432,8 @@ namespace AccessTrackControlManager
                                             {
                                                 _acTrack.AccessLogger.Debug("Device wrong, visitor has schedule, open door");
                                                 GrantAccessDevice(idDevice, 0);
+                                                tipoMovimento = "Acesso Permitido";
+                                                typeAccess = Parameters.oidMovimentsTypeAccessGranted;
 
                                             }
                                             else
@@ -446,7 +451,7 @@ namespace AccessTrackControlManager
                         }
 
                         //verify type of justification for this particular moviment                                                
-                        VisitorMoviments movVis = new VisitorMoviments(dtVisitors.Rows[0]["idVisitors"].ToString(), e.MovementDate.Day, e.MovementDate.Month, e.MovementDate.Year, e.MovementDate, Parameters.oidMovimentsTypeAccessGranted, idDevice, string.Empty, false, "", new Doors(), Parameters.oidMovimentsDirectionEntry, "");
+                        VisitorMoviments movVis = new VisitorMoviments(dtVisitors.Rows[0]["idVisitors"].ToString(), e.MovementDate.Day, e.MovementDate.Month, e.MovementDate.Year, e.MovementDate, typeAccess, idDevice, string.Empty, false, tipoMovimento, new Doors(), Parameters.oidMovimentsDirectionEntry, "");
                         movVis.AddMovimentsVisitorLogs(dtVisitors.Rows[0]["idVisitors"].ToString(), e.MovementDate, e.MovementDate.Day, e.MovementDate.Month, e.MovementDate.Year, 0, idDevice, Parameters.oidDoors, Parameters.oidDoorMovimentTypeEntry, "");
                         movVis.AddMoveDB(false);
                     }
