@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Data;
 using System.Linq;
+using System.Reflection;
 using System.Threading;
 using AccessLogic;
 using AccessLogic.AccessCore;
@@ -194,6 +195,12 @@ namespace Tests
             }
             Assert.Equal(1, Moviments("idEmployees", "e1").Rows.Count);
             Assert.Equal(true, DataBase.Query("SELECT imported FROM MovimentsFromDevice").Rows[0]["imported"]);
+            Thread.Sleep(1100);
+            terminal.Send("verify 1 1 1");
+            Assert.NotNull(terminal.WaitLine("relay"));
+            Server.Sql("DELETE FROM Moviments WHERE idEmployees = 'e1'");
+            typeof(AccessTrackControlManager.AccessControlManager).GetMethod("DownloadDeviceAttLogs", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(_server.Manager, null);
+            Assert.Equal(1L, Moviments("idEmployees", "e1").Rows[0]["doorID"]);
 
             terminal.Send("verify 7 1 1");
             Assert.Equal("relay 2 open 1", terminal.WaitLine("relay"));

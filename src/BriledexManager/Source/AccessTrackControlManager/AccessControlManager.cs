@@ -308,7 +308,10 @@ namespace AccessTrackControlManager
                                                           dr["dwWorkCode"],
                                                           date,
                                                           employeeId,
-                                                          nameEmployee);
+                                                          nameEmployee,
+                                                          dr["doorID"],
+                                                          dr["tnaEvent"],
+                                                          dr["eventType"]);
                                     }
                                     catch (Exception ex)
                                     {
@@ -444,6 +447,9 @@ UPDATE [MovimentsFromDevice] SET description = '{0}', updatedAt = '{1}' WHERE id
             dtMovsSync.Columns.Add("dwDate", typeof(DateTime));
             dtMovsSync.Columns.Add("idEmployee", typeof(string));
             dtMovsSync.Columns.Add("nameEmployee", typeof(string));
+            dtMovsSync.Columns.Add("doorID", typeof(string));
+            dtMovsSync.Columns.Add("tnaEvent", typeof(string));
+            dtMovsSync.Columns.Add("eventType", typeof(string));
 
             return dtMovsSync;
         }
