@@ -41,11 +41,11 @@ namespace Tests
             _open.ForEach(item => item.Dispose());
         }
 
-        private Terminal StartWith(string type, string deviceType)
+        private Terminal StartWith(string type, string deviceType, string more = "")
         {
             Terminal terminal = new Terminal();
             _open.Add(terminal);
-            Server.AddDevice("zk", terminal.Port, type, deviceType);
+            Server.AddDevice("zk", terminal.Port, type, deviceType, more);
             Server.Sql("INSERT INTO Doors (idDoors, idDevices, doorNumber, name, relayNumber, relayDenyNumber, doorMovimentType) VALUES ('d1', 'zk', 1, 'Entrada', 1, 2, @p0)",
                 Parameters.oidDoorMovimentTypeEntry);
             _server = new Server();
@@ -138,6 +138,16 @@ namespace Tests
             OnlineMoviments_SC message = console.Receive<OnlineMoviments_SC>();
             Assert.Contains(reason, message.Info);
             Assert.Equal(1, Moviments("idVisitors", "v" + (number - 899)).Rows.Count);
+        }
+
+        [Fact]
+        public void AnAnvizTerminalThatDoesNotProcessMovimentsLogsTheVisitor()
+        {
+            Terminal terminal = StartWith("ANVIZ_COMMON", "", "processMoviments = 0");
+            AdminConsole console = Console();
+            terminal.Send("verify 900 1 1");
+            Assert.Equal("Visita", console.Receive<OnlineMoviments_SC>().Name);
+            Assert.Equal("v1", DataBase.Query("SELECT idVisitors FROM MovimentsLogs").Rows[0][0]);
         }
 
         [Fact]

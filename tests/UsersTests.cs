@@ -145,6 +145,14 @@ namespace Tests
             List<UserTimezoneStatus_SC> answers = _console.ReceiveUntil<UserTimezoneStatus_SC>(a => a.EndOfList);
             Assert.Equal(new[] { "zk2", "0" }, answers.Select(a => a.DeviceID));
             Assert.Equal(new[] { 3 }, Device("zk").Users[1].TimeZones.Cast<int>());
+
+            string first = _server.Track.Devs.AllDevices.Keys.Cast<string>().First(id => id != "face");
+            Server.Sql("INSERT INTO DevicesRestrictTimezones VALUES (@p0, 'tz2')", first);
+            Device("zk2").SetUserInfo(1, "Ana", "", 0, true, "0", true, "");
+            _console.Command(CommandType.SetTimezoneUser, "e1|tz1");
+            Assert.Equal(new[] { "0" }, _console.ReceiveUntil<UserTimezoneStatus_SC>(a => a.EndOfList).Select(a => a.DeviceID));
+            Assert.Equal(new[] { 4 }, Device(first).Users[1].TimeZones.Cast<int>());
+            Assert.Equal(new[] { 3 }, Device(first == "zk" ? "zk2" : "zk").Users[1].TimeZones.Cast<int>());
         }
 
         [Fact]

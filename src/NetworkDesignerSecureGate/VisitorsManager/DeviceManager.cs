@@ -52,7 +52,7 @@ namespace AccessTrackControlManager
                     }
                 }
 
-                objVisitor.VisitorMovs.AddMovimentsVisitorLogs("1", date, date.Day, date.Month, date.Year,
+                objVisitor.VisitorMovs.AddMovimentsVisitorLogs(objVisitor.IdVisitors, date, date.Day, date.Month, date.Year,
                     verifyMethod, idDevice, accessDoor.IdDoor, accessDoor.DoorMovimentType.ToString(), cardNumber);
                 
                 objVisitor.VisitorMovs = new VisitorMoviments(objVisitor.IdVisitors, date.Day, date.Month, date.Year, date, movType, idDevice, String.Empty, false, movName, accessDoor, accessDoor.DoorMovimentType, cardNumber);
@@ -473,6 +473,7 @@ namespace AccessTrackControlManager
                         }
                         else
                         {
+                            timezone.LoadAccessTimeZone(idTimezone);
                             timezones.Add(timezone.NumberTimeZones);
                         }
 
