@@ -110,6 +110,8 @@ namespace Tests
             _terminals["ZKSoftware"].Send("verify 5 1 1");
             _console.Command(CommandType.SetSystemInfo, "ZKSoftware|False;True;False;3;4;5;6;2");
             Assert.Equal("Configuração enviada com sucesso", _console.Receive<ResponseAcknowledge_SC>().Message);
+            _console.Command(CommandType.SetSystemInfo, "ZKSoftware|True;False");
+            Assert.Equal("Não foi possível alterar a configuração!", _console.Receive<ResponseAcknowledge_SC>().Message);
             _console.Command(CommandType.ReadConfigInfo, "ZKSoftware");
             ReadInfo_SC config = _console.Receive<ReadInfo_SC>();
             Assert.Equal("False;True;False;3;4;5;6;2", config.Info);

@@ -119,6 +119,8 @@ namespace Tests
             Assert.Equal(2, deleted.EnrollNumber);
             Assert.True(deleted.Deleted);
             Assert.False(Device("zk").Users.ContainsKey(2));
+            _console.Command(CommandType.DeleteUsers, "zk;2");
+            Assert.False(_console.Receive<UserDeletedFromTerminal_SC>().Deleted);
 
             _console.Command(CommandType.DeleteAdmin, "zk");
             Assert.True(_console.Receive<AdminDeletedFromTerminal_SC>().Deleted);

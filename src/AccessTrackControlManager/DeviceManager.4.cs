@@ -27,10 +27,10 @@ namespace AccessTrackControlManager
             {
                 DeviceConnection dc = (DeviceConnection)_deviceList[deviceID];
                 dc.StopRealTimeReads();
-                dt = dc.GetGeneralLogData(false, DateTime.Now, DateTime.Now);
 
                 try
                 {
+                    dt = dc.GetGeneralLogData(false, DateTime.Now, DateTime.Now);
                     AccessLogic.AccessEntities.Moviments movs = new AccessLogic.AccessEntities.Moviments();
                     DateTime maxMovsDateFromDevice = new DateTime(2000,1,1);
                     DataTable movsFromDevice = movs.GetMovimentsFromDevice(dc.IdDevice, false);
@@ -215,7 +215,7 @@ namespace AccessTrackControlManager
                         }
                     }
 
-                    result = result && SetUserScheduleInDevice(dayZone, idEmployee, deviceID);
+                    result = SetUserScheduleInDevice(dayZone, idEmployee, deviceID) && result;
                 }
             }
             return  result;
@@ -310,6 +310,7 @@ namespace AccessTrackControlManager
             if (!_deviceList.ContainsKey(deviceID))
                 return false;
 
+            bool result = false;
             DeviceConnection dc = (DeviceConnection)_deviceList[deviceID];
             dc.EnableDevice(false);
             try
@@ -317,6 +318,7 @@ namespace AccessTrackControlManager
                 if (dc.DeleteEnrollData(number, 12))
                 {
                     dc.RefreshData();
+                    result = true;
                 }
             }
             catch (Exception ex)
@@ -324,7 +326,7 @@ namespace AccessTrackControlManager
                 _acTrack.AccessLogger.Error("error DeleteUsers: " + ex.Message, ex);
             }
             dc.EnableDevice(true);
-            return true;
+            return result;
         }
 
         /// <summary>
@@ -446,7 +448,7 @@ namespace AccessTrackControlManager
             {
                 _acTrack.AccessLogger.Error("error SetSystemInfo: " + ex.Message, ex);
             }
-            return true;
+            return false;
         }
 
         /// <summary>
