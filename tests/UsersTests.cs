@@ -155,6 +155,11 @@ namespace Tests
             Assert.Equal(new[] { "0" }, _console.ReceiveUntil<UserTimezoneStatus_SC>(a => a.EndOfList).Select(a => a.DeviceID));
             Assert.Equal(new[] { 4 }, Device(first).Users[1].TimeZones.Cast<int>());
             Assert.Equal(new[] { 3 }, Device(first == "zk" ? "zk2" : "zk").Users[1].TimeZones.Cast<int>());
+
+            _other.Drop();
+            Assert.False(_console.Receive<StatusDevice_SC>().Status);
+            _console.Command(CommandType.SetTimezoneUser, "e1|tz1");
+            Assert.Equal(new[] { "zk2", "0" }, _console.ReceiveUntil<UserTimezoneStatus_SC>(a => a.EndOfList).Select(a => a.DeviceID));
         }
 
         [Fact]

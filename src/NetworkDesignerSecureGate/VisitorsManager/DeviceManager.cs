@@ -593,6 +593,10 @@ namespace AccessTrackControlManager
                             MyDevice.EnableDevice(true);
 
                         }
+                        else
+                        {
+                            ret = false;
+                        }
 
                     }
                 }
