@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Data;
 using System.Linq;
+using System.Reflection;
 using System.Threading;
 using AccessLogic;
 using AccessLogic.AccessCore;
@@ -40,11 +41,11 @@ namespace Tests
             _open.ForEach(item => item.Dispose());
         }
 
-        private Terminal StartWith(string type, string deviceType)
+        private Terminal StartWith(string type, string deviceType, string more = "")
         {
             Terminal terminal = new Terminal();
             _open.Add(terminal);
-            Server.AddDevice("zk", terminal.Port, type, deviceType);
+            Server.AddDevice("zk", terminal.Port, type, deviceType, more);
             Server.Sql("INSERT INTO Doors (idDoors, idDevices, doorNumber, name, relayNumber, relayDenyNumber, doorMovimentType) VALUES ('d1', 'zk', 1, 'Entrada', 1, 2, @p0)",
                 Parameters.oidDoorMovimentTypeEntry);
             _server = new Server();
@@ -140,6 +141,16 @@ namespace Tests
         }
 
         [Fact]
+        public void AnAnvizTerminalThatDoesNotProcessMovimentsLogsTheVisitor()
+        {
+            Terminal terminal = StartWith("ANVIZ_COMMON", "", "processMoviments = 0");
+            AdminConsole console = Console();
+            terminal.Send("verify 900 1 1");
+            Assert.Equal("Visita", console.Receive<OnlineMoviments_SC>().Name);
+            Assert.Equal("v1", DataBase.Query("SELECT idVisitors FROM MovimentsLogs").Rows[0][0]);
+        }
+
+        [Fact]
         public void SupremaLogsRecordEntriesAndExitsOutsideTheDuplicateWindow()
         {
             Server.Sql("INSERT INTO Parameters VALUES ('timeBetweenMovs', '0')");
@@ -154,6 +165,9 @@ namespace Tests
             Assert.Equal("Saída", console.Receive<OnlineMoviments_SC>().MovimentType);
             terminal.Send("log 900 0 1");
             Assert.NotNull(console.Receive<OnlineMoviments_SC>(m => m.Number == "900"));
+            terminal.Send("log 902 0 109");
+            Assert.Equal("Acesso Negado", console.Receive<OnlineMoviments_SC>(m => m.Number == "902").MovimentType);
+            Assert.Equal(Parameters.oidMovimentsTypeAccessDenied, Moviments("idVisitors", "v3").Rows[0]["movimentType"]);
             Assert.Equal(new[] { Parameters.oidMovimentsTypeEntryWork, Parameters.oidMovimentsTypeExitWork },
                 Moviments("idEmployees", "e1").Rows.Cast<DataRow>().Select(r => r["movimentType"].ToString()));
             Assert.Equal(1, Moviments("idVisitors", "v1").Rows.Count);
@@ -191,6 +205,12 @@ namespace Tests
             }
             Assert.Equal(1, Moviments("idEmployees", "e1").Rows.Count);
             Assert.Equal(true, DataBase.Query("SELECT imported FROM MovimentsFromDevice").Rows[0]["imported"]);
+            Thread.Sleep(1100);
+            terminal.Send("verify 1 1 1");
+            Assert.NotNull(terminal.WaitLine("relay"));
+            Server.Sql("DELETE FROM Moviments WHERE idEmployees = 'e1'");
+            typeof(AccessTrackControlManager.AccessControlManager).GetMethod("DownloadDeviceAttLogs", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(_server.Manager, null);
+            Assert.Equal(1L, Moviments("idEmployees", "e1").Rows[0]["doorID"]);
 
             terminal.Send("verify 7 1 1");
             Assert.Equal("relay 2 open 1", terminal.WaitLine("relay"));
