@@ -182,7 +182,7 @@ namespace Tests
             _controller.Send("button 1000");
             Thread.Sleep(1000);
             Assert.Equal(3, DataBase.Query("SELECT * FROM VisitorsPrintTickets").Rows.Count);
-            Assert.Equal(3, DataBase.Query("SELECT * FROM Visitors WHERE name LIKE '560%'").Rows.Count);
+            Assert.Equal(3, DataBase.Query("SELECT * FROM Visitors WHERE name LIKE '560%' AND isTicket = 1").Rows.Count);
             Assert.Equal("5600000000021", DataBase.Query("SELECT ticketNumber FROM VisitorsPrintTicketsLastNumber").Rows[0][0]);
             Assert.Contains("chave de emergência", DataBase.Query("SELECT message FROM DevicesAlerts WHERE idDevices = 'kc'").Rows[0][0].ToString());
         }

@@ -118,6 +118,7 @@ namespace Tests
             if (number == 99)
             {
                 Assert.Equal("Anónimo", message.Name);
+                Assert.Equal(Parameters.oidMovimentsTypeAccessDenied, Moviments("info", message.Info).Rows[0]["movimentType"]);
                 return;
             }
             DataTable movs = Moviments("idEmployees", "e" + number);

@@ -41,7 +41,11 @@ CREATE TABLE Faces (idEmployees TEXT, template TEXT);
 CREATE TABLE Visitors (
     idVisitors TEXT PRIMARY KEY, number INTEGER, name TEXT, password TEXT, allowAccess BIT DEFAULT 1,
     enable BIT DEFAULT 1, idVisitorCardRequisition TEXT, idState TEXT, idDocuments TEXT, idUsers TEXT,
-    idGroups TEXT, idCardProfile TEXT, createdAt DATETIME);
+    idGroups TEXT, idCardProfile TEXT, createdAt DATETIME, company TEXT, documentNumber TEXT, phone TEXT, email TEXT,
+    isTicket BIT DEFAULT 0, badgeNumber INTEGER, printCount INTEGER DEFAULT 0, birthDate DATETIME, address TEXT, zipCode TEXT,
+    city TEXT, country TEXT, vehicle TEXT, licensePlate TEXT, host TEXT, department TEXT, reason TEXT, observations TEXT,
+    visitDate DATETIME, extra1 TEXT, extra2 TEXT, extra3 TEXT, extra4 TEXT, extra5 TEXT, extra6 TEXT, extra7 TEXT, extra8 TEXT,
+    startDate DATETIME, endDate DATETIME, photo TEXT, blacklisted BIT DEFAULT 0);
 CREATE TABLE CardRequisition (
     idVisitorCardRequisition TEXT PRIMARY KEY, idVisitors TEXT, cardNumber TEXT, active BIT DEFAULT 1, balance INTEGER);
 CREATE TABLE VisitorsPrintTickets (

@@ -93,6 +93,8 @@ namespace AccessLogic.AccessEntities
                 _name = "Anónimo";
                 _empMoviments = new EmployeeMoviments(null, date.Day, date.Month, date.Year, date, Parameters.oidMovimentsTypeAccessDenied, idDevice,
                     string.Empty, false, Moviments.GetMovInfoString(Moviments.MovInfoString.Unknown), door, direction, doorID, false, true, eventType, workCode);
+                _empMoviments.AddMovimentsLogs(null, date, date.Day, date.Month, date.Year, verifyMethod, idDevice, door.IdDoor, door.DoorMovimentType);
+                _empMoviments.AddMoveDB();
                 return false;
             }
 

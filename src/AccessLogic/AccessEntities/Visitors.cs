@@ -97,6 +97,8 @@ namespace AccessLogic.AccessEntities
                 _name = "Anónimo";
                 _visitorMovs = new VisitorMoviments(null, date.Day, date.Month, date.Year, date, Parameters.oidMovimentsTypeAccessDenied, idDevice,
                     string.Empty, false, Moviments.GetMovInfoString(Moviments.MovInfoString.Unknown), door, direction, cardNumber);
+                _visitorMovs.AddMovimentsVisitorLogs(null, date, date.Day, date.Month, date.Year, verifyMethod, idDevice, door.IdDoor, door.DoorMovimentType, cardNumber);
+                _visitorMovs.AddMoveDB(false);
                 return false;
             }
 
@@ -177,9 +179,17 @@ namespace AccessLogic.AccessEntities
         {
             DataTable dt = GetVisitorFromNumber(number);
             string idVisitor = dt.Rows.Count > 0 ? dt.Rows[0]["idVisitors"].ToString() : Guid.NewGuid().ToString();
-            DataBase.Execute("INSERT OR REPLACE INTO Visitors (idVisitors, number, name, allowAccess, enable, idState, idDocuments, idUsers, idGroups, idCardProfile, createdAt)"
-                + " VALUES (@p0, @p1, @p2, @p3, @p4, @p5, @p6, @p7, @p8, @p9, @p10)",
-                idVisitor, number, name, allowAccess, enable, idState, idDocuments, idUsers, idGroups, idCardProfile, createdAt);
+            DataBase.Execute("INSERT OR IGNORE INTO Visitors (idVisitors) VALUES (@p0);"
+                + " UPDATE Visitors SET number = @p1, name = @p2, allowAccess = @p3, enable = @p4, idState = @p5, idDocuments = @p6, idUsers = @p7,"
+                + " idGroups = @p8, idCardProfile = @p9, createdAt = @p10, company = @p11, documentNumber = @p12, phone = @p13, email = @p14,"
+                + " isTicket = @p15, badgeNumber = @p16, printCount = @p17, birthDate = @p18, address = @p19, zipCode = @p20, city = @p21,"
+                + " country = @p22, vehicle = @p23, licensePlate = @p24, host = @p25, department = @p26, reason = @p27, observations = @p28,"
+                + " visitDate = @p29, extra1 = @p30, extra2 = @p31, extra3 = @p32, extra4 = @p33, extra5 = @p34, extra6 = @p35, extra7 = @p36,"
+                + " extra8 = @p37, startDate = @p38, endDate = @p39, photo = @p40, blacklisted = @p41 WHERE idVisitors = @p0",
+                idVisitor, number, name, allowAccess, enable, idState, idDocuments, idUsers, idGroups, idCardProfile, createdAt,
+                company, documentNumber, phone, email, isTicket, badgeNumber, printCount, birthDate, address, zipCode, city,
+                country, vehicle, licensePlate, host, department, reason, observations, visitDate, extra1, extra2, extra3, extra4,
+                extra5, extra6, extra7, extra8, startDate, endDate, photo, blacklisted);
             return idVisitor;
         }
 
