@@ -209,6 +209,7 @@ namespace Tests
         public void SireneAndEmergencyDoorActOnTheirSensors()
         {
             Server.Setting("emergencyDoorIdDevice", "kc");
+            Server.Setting("sireneRelay", null);
             log4net.Appender.MemoryAppender log = new log4net.Appender.MemoryAppender();
             log4net.Config.BasicConfigurator.Configure(log);
             try
@@ -225,11 +226,16 @@ namespace Tests
                 Assert.True(console.Receive<StatusDevice_SC>().Status);
                 Assert.Equal("relay 4 off", _controller.WaitLine("relay 4", 8000));
                 Assert.Contains(log.GetEvents(), logged => logged.RenderedMessage == "Cannot play sound emergency.wav");
+                Server.Setting("useActivateRelaySirene", "true");
+                _controller.Send("inputs 0 1 0 1");
+                Assert.Equal("relay 4 open 30", _controller.WaitLine("relay 4"));
             }
             finally
             {
                 log4net.LogManager.GetRepository().ResetConfiguration();
                 Server.Setting("emergencyDoorIdDevice", null);
+                Server.Setting("sireneRelay", "4");
+                Server.Setting("useActivateRelaySirene", null);
             }
         }
 

@@ -170,8 +170,19 @@ namespace Tests
             terminal.Send("tag 555000");
             Assert.Null(console.Receive<OnlineMoviments_SC>(null, 700));
             Thread.Sleep(1500);
-            terminal.Send("tag 555000");
-            Assert.NotNull(console.Receive<OnlineMoviments_SC>());
+            Server.Setting("tagReadingStandBy", null);
+            try
+            {
+                terminal.Send("tag 555000");
+                Assert.NotNull(console.Receive<OnlineMoviments_SC>());
+                Thread.Sleep(300);
+                terminal.Send("tag 555000");
+                Assert.Null(console.Receive<OnlineMoviments_SC>(null, 700));
+            }
+            finally
+            {
+                Server.Setting("tagReadingStandBy", "1");
+            }
         }
 
         [Fact]

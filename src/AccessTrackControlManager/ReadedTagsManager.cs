@@ -101,23 +101,26 @@ namespace AccessTrackControlManager
         {
             //get the waitting milli seconds
             int wait = 90;
-            try { wait = Convert.ToInt32(ConfigurationManager.AppSettings["tagReadingStandBy"]); }
+            try { wait = int.Parse(ConfigurationManager.AppSettings["tagReadingStandBy"]); }
             catch { }
 
             //time to remove
             if (_tagsToRemove == null) _tagsToRemove = new Hashtable();
 
 
-            if (!_tagsToRemove.ContainsKey(IdTag))
+            lock (_tagsToRemove)
             {
-                _tagsToRemove.Add(IdTag, DateTime.Now.AddSeconds(wait));
-                _acTrack.AccessLogger.Debug("AddTagToRemove : Received idTag : " + IdTag);
-            }
+                if (!_tagsToRemove.ContainsKey(IdTag))
+                {
+                    _tagsToRemove.Add(IdTag, DateTime.Now.AddSeconds(wait));
+                    _acTrack.AccessLogger.Debug("AddTagToRemove : Received idTag : " + IdTag);
+                }
 
-            else
-            {
-                _tagsToRemove[IdTag] = DateTime.Now.AddSeconds(wait);
-                _acTrack.AccessLogger.Debug("AddTagToRemove : updated idTag : " + IdTag);
+                else
+                {
+                    _tagsToRemove[IdTag] = DateTime.Now.AddSeconds(wait);
+                    _acTrack.AccessLogger.Debug("AddTagToRemove : updated idTag : " + IdTag);
+                }
             }
         }
 
@@ -137,18 +140,21 @@ namespace AccessTrackControlManager
 
             ArrayList tagToRemove = new ArrayList();
 
-            foreach (string idTag in _tagsToRemove.Keys)
+            lock (_tagsToRemove)
             {
-                DateTime removeDate = Convert.ToDateTime(_tagsToRemove[idTag]);
-                
-                //gets idtags that time have expired...
-                bool expiredWatingTime = DateTime.Now >= removeDate;
-                
-                if (expiredWatingTime)
+                foreach (string idTag in _tagsToRemove.Keys)
                 {
-                    _acTrack.AccessLogger.Debug("_tagsToRemove count : " + _tagsToRemove.Count);
-                    tagToRemove.Add(idTag);
-                    _acTrack.AccessLogger.Debug("added key : " + idTag + " to remove from _tagsToRemove"); 
+                    DateTime removeDate = Convert.ToDateTime(_tagsToRemove[idTag]);
+                    
+                    //gets idtags that time have expired...
+                    bool expiredWatingTime = DateTime.Now >= removeDate;
+                    
+                    if (expiredWatingTime)
+                    {
+                        _acTrack.AccessLogger.Debug("_tagsToRemove count : " + _tagsToRemove.Count);
+                        tagToRemove.Add(idTag);
+                        _acTrack.AccessLogger.Debug("added key : " + idTag + " to remove from _tagsToRemove"); 
+                    }
                 }
             }
             
@@ -164,7 +170,10 @@ namespace AccessTrackControlManager
 
                 _acTrack.AccessLogger.Debug("key to remove key : " + key);
                 
-                if (_tagsToRemove.ContainsKey(key)) _tagsToRemove.Remove(key);
+                lock (_tagsToRemove)
+                {
+                    if (_tagsToRemove.ContainsKey(key)) _tagsToRemove.Remove(key);
+                }
 
                 _acTrack.AccessLogger.Debug("key removed from  _tagsToRemove - count : " + _tagsToRemove.Count);
 

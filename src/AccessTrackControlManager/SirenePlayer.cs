@@ -245,7 +245,7 @@ namespace AccessTrackControlManager
 
             try
             {
-                sireneRelay = Convert.ToInt32(ConfigurationManager.AppSettings["sireneRelay"]);
+                sireneRelay = int.Parse(ConfigurationManager.AppSettings["sireneRelay"]);
             }
             catch
             {
@@ -264,7 +264,7 @@ namespace AccessTrackControlManager
 
             try
             {
-                sireneActiveTime = Convert.ToInt32(ConfigurationManager.AppSettings["sireneActiveTime"]);
+                sireneActiveTime = int.Parse(ConfigurationManager.AppSettings["sireneActiveTime"]);
             }
             catch
             {
@@ -280,7 +280,7 @@ namespace AccessTrackControlManager
 
             try
             {
-                cancelaCloseRelay = Convert.ToInt32(ConfigurationManager.AppSettings["cancelaCloseRelay"]);
+                cancelaCloseRelay = int.Parse(ConfigurationManager.AppSettings["cancelaCloseRelay"]);
             }
             catch
             {
@@ -296,7 +296,7 @@ namespace AccessTrackControlManager
 
             try
             {
-                cancelaCloseTime = Convert.ToInt32(ConfigurationManager.AppSettings["cancelaCloseTime"]);
+                cancelaCloseTime = int.Parse(ConfigurationManager.AppSettings["cancelaCloseTime"]);
             }
             catch
             {
@@ -315,7 +315,7 @@ namespace AccessTrackControlManager
 
             try
             {
-                waitFireSireneTime = Convert.ToInt32(ConfigurationManager.AppSettings["waitOpenTime"]);
+                waitFireSireneTime = int.Parse(ConfigurationManager.AppSettings["waitOpenTime"]);
             }
             catch
             {

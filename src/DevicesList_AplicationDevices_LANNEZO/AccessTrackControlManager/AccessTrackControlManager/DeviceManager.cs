@@ -654,7 +654,7 @@ namespace AccessTrackControlManager
             int relayNumberCancelaClose = 3;
             try
             {
-                relayNumberCancelaClose = Convert.ToInt32(ConfigurationManager.AppSettings["cancelaCloseRelay"]);
+                relayNumberCancelaClose = int.Parse(ConfigurationManager.AppSettings["cancelaCloseRelay"]);
             }
             catch
             {
@@ -668,7 +668,7 @@ namespace AccessTrackControlManager
             int relayCancelaCloseTime = 10;
             try
             {
-                relayCancelaCloseTime = Convert.ToInt32(ConfigurationManager.AppSettings["cancelaCloseTime"]);
+                relayCancelaCloseTime = int.Parse(ConfigurationManager.AppSettings["cancelaCloseTime"]);
             }
             catch
             {
