@@ -186,7 +186,7 @@ namespace Tests
             _controller.Send("button 1000");
             Thread.Sleep(1000);
             Assert.Equal(3, DataBase.Query("SELECT * FROM VisitorsPrintTickets").Rows.Count);
-            Assert.Equal(3, DataBase.Query("SELECT * FROM Visitors WHERE name LIKE '560%'").Rows.Count);
+            Assert.Equal(3, DataBase.Query("SELECT * FROM Visitors WHERE name LIKE '560%' AND isTicket = 1").Rows.Count);
             Assert.Equal("5600000000021", DataBase.Query("SELECT ticketNumber FROM VisitorsPrintTicketsLastNumber").Rows[0][0]);
             Assert.Contains("chave de emergência", DataBase.Query("SELECT message FROM DevicesAlerts WHERE idDevices = 'kc'").Rows[0][0].ToString());
         }
@@ -213,6 +213,7 @@ namespace Tests
         public void SireneAndEmergencyDoorActOnTheirSensors()
         {
             Server.Setting("emergencyDoorIdDevice", "kc");
+            Server.Setting("sireneRelay", null);
             log4net.Appender.MemoryAppender log = new log4net.Appender.MemoryAppender();
             log4net.Config.BasicConfigurator.Configure(log);
             try
@@ -229,11 +230,16 @@ namespace Tests
                 Assert.True(console.Receive<StatusDevice_SC>().Status);
                 Assert.Equal("relay 4 off", _controller.WaitLine("relay 4", 8000));
                 Assert.Contains(log.GetEvents(), logged => logged.RenderedMessage == "Cannot play sound emergency.wav");
+                Server.Setting("useActivateRelaySirene", "true");
+                _controller.Send("inputs 0 1 0 1");
+                Assert.Equal("relay 4 open 30", _controller.WaitLine("relay 4"));
             }
             finally
             {
                 log4net.LogManager.GetRepository().ResetConfiguration();
                 Server.Setting("emergencyDoorIdDevice", null);
+                Server.Setting("sireneRelay", "4");
+                Server.Setting("useActivateRelaySirene", null);
             }
         }
 

@@ -119,6 +119,7 @@ namespace Tests
             if (number == 99)
             {
                 Assert.Equal("Anónimo", message.Name);
+                Assert.Equal(Parameters.oidMovimentsTypeAccessDenied, Moviments("info", message.Info).Rows[0]["movimentType"]);
                 return;
             }
             DataTable movs = Moviments("idEmployees", "e" + number);
@@ -183,8 +184,19 @@ namespace Tests
             terminal.Send("tag 555000");
             Assert.Null(console.Receive<OnlineMoviments_SC>(null, 700));
             Thread.Sleep(1500);
-            terminal.Send("tag 555000");
-            Assert.NotNull(console.Receive<OnlineMoviments_SC>());
+            Server.Setting("tagReadingStandBy", null);
+            try
+            {
+                terminal.Send("tag 555000");
+                Assert.NotNull(console.Receive<OnlineMoviments_SC>());
+                Thread.Sleep(300);
+                terminal.Send("tag 555000");
+                Assert.Null(console.Receive<OnlineMoviments_SC>(null, 700));
+            }
+            finally
+            {
+                Server.Setting("tagReadingStandBy", "1");
+            }
         }
 
         [Fact]
