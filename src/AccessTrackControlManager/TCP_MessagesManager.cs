@@ -13,7 +13,7 @@ namespace AccessTrackControlManager
 {
     public class TCP_MessagesManager
     {
-        private TCPServer _tpcServer = null;
+        private TCPServer _tcpServer = null;
 
         private DeviceManager _deviceManager = null;
         private int _tcpPort = 0;
@@ -35,18 +35,18 @@ namespace AccessTrackControlManager
         private void StartTCPServer()
         {
 
-            _tpcServer = new TCPServer();
+            _tcpServer = new TCPServer();
 
             registerEventsTCP();
 
             try
             {
 
-                _tpcServer.CanListen = true;
+                _tcpServer.CanListen = true;
 
-                _tpcServer.Port = _tcpPort;
+                _tcpServer.Port = _tcpPort;
 
-                _tpcServer.Listen();
+                _tcpServer.Listen();
 
             }
             catch (Exception ex)
@@ -59,17 +59,17 @@ namespace AccessTrackControlManager
         public void StopTCPServer()
         {
 
-            _tpcServer.CanListen = false;
-            _tpcServer.Stop();
+            _tcpServer.CanListen = false;
+            _tcpServer.Stop();
 
         }
 
         private void registerEventsTCP()
         {
-            _tpcServer.OnDataReceived += new TCPServer.OnDataReceivedDelegate(tpcServer_OnDataReceived);
-            _tpcServer.OnError += new TCPServer.OnErrorDelegate(tpcServer_OnError);
-            _tpcServer.OnConnect += new TCPServer.OnConnectDelegate(tpcServer_OnConnect);
-            _tpcServer.OnDisconnect += new TCPServer.OnDisconnectDelegate(_tpcServer_OnDisconnect);
+            _tcpServer.OnDataReceived += new TCPServer.OnDataReceivedDelegate(tcpServer_OnDataReceived);
+            _tcpServer.OnError += new TCPServer.OnErrorDelegate(tcpServer_OnError);
+            _tcpServer.OnConnect += new TCPServer.OnConnectDelegate(tcpServer_OnConnect);
+            _tcpServer.OnDisconnect += new TCPServer.OnDisconnectDelegate(_tcpServer_OnDisconnect);
 
         }
 
@@ -82,30 +82,30 @@ namespace AccessTrackControlManager
                 return;
             }
 
-            _tpcServer.Broadcast(message);
+            _tcpServer.Broadcast(message);
          
         }
 
         // HANDLERS TCP
-        private void tpcServer_OnError(object Sender, Exception Exception)
+        private void tcpServer_OnError(object Sender, Exception Exception)
         {
 
-            _tpcServer.CanListen = false;
-            _tpcServer.Stop();
+            _tcpServer.CanListen = false;
+            _tcpServer.Stop();
 
             StartTCPServer();
 
         }
 
-        private void tpcServer_OnConnect(object Sender, EndPoint Client)
+        private void tcpServer_OnConnect(object Sender, EndPoint Client)
         {
 
-            _tpcServer.CanListen = true;
+            _tcpServer.CanListen = true;
 
         }
 
 
-        private void tpcServer_OnDataReceived(object sender, byte[] data, TCPServer.StateObject clientState)
+        private void tcpServer_OnDataReceived(object sender, byte[] data, TCPServer.StateObject clientState)
         {
             processDataReceived(data, clientState);
 
@@ -113,7 +113,7 @@ namespace AccessTrackControlManager
 
         private void processDataReceived(byte[] data, TCPServer.StateObject clientState)
         {
-            _log.Log.Debug("tpcServer_OnDataReceived: Start!");
+            _log.Log.Debug("tcpServer_OnDataReceived: Start!");
             try
             {
 
@@ -190,13 +190,13 @@ namespace AccessTrackControlManager
                                 if (saved)
                                 {
                                     TCP_Messages.ServerToClientMessages.UserSavedInTerminal_SC _userSaved = new TCP_Messages.ServerToClientMessages.UserSavedInTerminal_SC(deviceID, enrollNumber, true, false);
-                                    _tpcServer.Send(clientState.Socket, _userSaved.GetByteListFromObject());
+                                    _tcpServer.Send(clientState.Socket, _userSaved.GetByteListFromObject());
                                     System.Threading.Thread.Sleep(10);
                                 }
                                 else
                                 {
                                     TCP_Messages.ServerToClientMessages.UserSavedInTerminal_SC _userSaved = new TCP_Messages.ServerToClientMessages.UserSavedInTerminal_SC(deviceID, enrollNumber, false, false);
-                                    _tpcServer.Send(clientState.Socket, _userSaved.GetByteListFromObject());
+                                    _tcpServer.Send(clientState.Socket, _userSaved.GetByteListFromObject());
                                     System.Threading.Thread.Sleep(10);
                                 }
 
@@ -212,7 +212,7 @@ namespace AccessTrackControlManager
                     }
 
                     TCP_Messages.ServerToClientMessages.UserSavedInTerminal_SC _userSaved3 = new TCP_Messages.ServerToClientMessages.UserSavedInTerminal_SC("0", 0, true, true);
-                    _tpcServer.Send(clientState.Socket, _userSaved3.GetByteListFromObject());
+                    _tcpServer.Send(clientState.Socket, _userSaved3.GetByteListFromObject());
                     System.Threading.Thread.Sleep(10);
 
                   
@@ -224,12 +224,12 @@ namespace AccessTrackControlManager
             }
             catch (Exception ex)
             {
-                _log.Log.Error("tpcServer_OnDataReceived: " + ex.Message);
-                _log.Log.Error("tpcServer_OnDataReceived: ", ex);
+                _log.Log.Error("tcpServer_OnDataReceived: " + ex.Message);
+                _log.Log.Error("tcpServer_OnDataReceived: ", ex);
             }
         }
 
-        void _tpcServer_OnDisconnect(object Sender, IPEndPoint Client)
+        void _tcpServer_OnDisconnect(object Sender, IPEndPoint Client)
         {
             ArrayList keysToRemove = new ArrayList();
             keysToRemove.Clear();
@@ -323,18 +323,18 @@ namespace AccessTrackControlManager
 
                 case TCP_Messages.ClientToServerMessages.CommandType.DeleteAdmin:
 
-                    string _enrollNumber = cmdMessage.Parameter;
+                    string _adminDeviceID = cmdMessage.Parameter;
 
-                    bool deleted1 = _deviceManager.DeleteAdmin(_enrollNumber);
+                    bool deleted1 = _deviceManager.DeleteAdmin(_adminDeviceID);
                     if (deleted1)
                     {
-                        TCP_Messages.ServerToClientMessages.AdminDeletedFromTerminal_SC _adminDeleted = new TCP_Messages.ServerToClientMessages.AdminDeletedFromTerminal_SC(_enrollNumber, true, true);
-                        _tpcServer.Send(client.Socket, _adminDeleted.GetByteListFromObject());
+                        TCP_Messages.ServerToClientMessages.AdminDeletedFromTerminal_SC _adminDeleted = new TCP_Messages.ServerToClientMessages.AdminDeletedFromTerminal_SC(_adminDeviceID, true, true);
+                        _tcpServer.Send(client.Socket, _adminDeleted.GetByteListFromObject());
                     }
                     else
                     {
-                        TCP_Messages.ServerToClientMessages.AdminDeletedFromTerminal_SC _adminDeleted = new TCP_Messages.ServerToClientMessages.AdminDeletedFromTerminal_SC(_enrollNumber, false, true);
-                        _tpcServer.Send(client.Socket, _adminDeleted.GetByteListFromObject());
+                        TCP_Messages.ServerToClientMessages.AdminDeletedFromTerminal_SC _adminDeleted = new TCP_Messages.ServerToClientMessages.AdminDeletedFromTerminal_SC(_adminDeviceID, false, true);
+                        _tcpServer.Send(client.Socket, _adminDeleted.GetByteListFromObject());
                     }
 
                     System.Threading.Thread.Sleep(100);
@@ -358,12 +358,12 @@ namespace AccessTrackControlManager
                         if (deleted2)
                         {
                             TCP_Messages.ServerToClientMessages.UserDeletedFromTerminal_SC _userDeleted = new TCP_Messages.ServerToClientMessages.UserDeletedFromTerminal_SC(_deviceID3, _enrollNumber3, true, true);
-                            _tpcServer.Send(client.Socket, _userDeleted.GetByteListFromObject());
+                            _tcpServer.Send(client.Socket, _userDeleted.GetByteListFromObject());
                         }
                         else
                         {
                             TCP_Messages.ServerToClientMessages.UserDeletedFromTerminal_SC _userDeleted = new TCP_Messages.ServerToClientMessages.UserDeletedFromTerminal_SC(_deviceID3, _enrollNumber3, false, true);
-                            _tpcServer.Send(client.Socket, _userDeleted.GetByteListFromObject());
+                            _tcpServer.Send(client.Socket, _userDeleted.GetByteListFromObject());
                         }
 
                         System.Threading.Thread.Sleep(100);
@@ -377,11 +377,11 @@ namespace AccessTrackControlManager
 
                     if (template == null)
                     {
-                        template = new byte[768];
+                        template = new byte[(int)VisitorsManager.VisitorsControl.DevicesFingerprintsIDs.kFingerprintIDAllFingersInOne];
                     }
 
                     TCP_Messages.ServerToClientMessages.UserEnrollInTerminal_SC _userEnrolled = new TCP_Messages.ServerToClientMessages.UserEnrollInTerminal_SC(template);
-                    _tpcServer.Send(client.Socket, _userEnrolled.GetByteListFromObject());
+                    _tcpServer.Send(client.Socket, _userEnrolled.GetByteListFromObject());
                     System.Threading.Thread.Sleep(10);
 
                     break;
@@ -391,7 +391,7 @@ namespace AccessTrackControlManager
                     _devID = cmdMessage.Parameter.ToString();
 
                     TCP_Messages.ServerToClientMessages.ReadCardInTerminal_SC _readCard = new TCP_Messages.ServerToClientMessages.ReadCardInTerminal_SC(_deviceManager.ReadCard(_devID));
-                    _tpcServer.Send(client.Socket, _readCard.GetByteListFromObject());
+                    _tcpServer.Send(client.Socket, _readCard.GetByteListFromObject());
                     System.Threading.Thread.Sleep(10);
 
                     break;
@@ -400,13 +400,13 @@ namespace AccessTrackControlManager
 
                     string[] data = cmdMessage.Parameter.Split(';');
                     _devID = data[0].ToString();
-                    int _eNumber = Convert.ToInt32(data[1]);
+                    int _doorsInBio = Convert.ToInt32(data[1]);
 
                     if (CanCommandDevice(_devID, client, cmdMessage.CommandType))
                     {
                         _log.Log.Debug("if (CanCommandDevice(devID, client, cmdMessage.CommandType)) ");
 
-                        DataTable UsersOnTerminal = _deviceManager.GetUsersOnDevice(_devID, _eNumber);
+                        DataTable UsersOnTerminal = _deviceManager.GetUsersOnDevice(_devID, _doorsInBio);
                         if (UsersOnTerminal == null)
                             UsersOnTerminal = ((DeviceConnections.DeviceConnection)_deviceManager.DeviceList[_devID]).GenerateUserInformationTable();
                         SendUsersOnTerminal(UsersOnTerminal, client, ((DeviceConnections.DeviceConnection)_deviceManager.DeviceList[_devID]).DeviceType);
@@ -519,7 +519,7 @@ namespace AccessTrackControlManager
                     if (_deviceManager.SetDeviceTime(_devID))
                     {
                         TCP_Messages.ServerToClientMessages.ResponseAcknowledge_SC _resp_ack = new TCP_Messages.ServerToClientMessages.ResponseAcknowledge_SC(_devID, _ackM);
-                        _tpcServer.Send(client.Socket, _resp_ack.GetByteListFromObject());
+                        _tcpServer.Send(client.Socket, _resp_ack.GetByteListFromObject());
                         _resp_ack.Dispose();
                     }
 
@@ -533,7 +533,7 @@ namespace AccessTrackControlManager
                     if (_deviceManager.DelLog(_devID))
                     {
                         TCP_Messages.ServerToClientMessages.ResponseAcknowledge_SC _resp_ack = new TCP_Messages.ServerToClientMessages.ResponseAcknowledge_SC(_devID, _ackM);
-                        _tpcServer.Send(client.Socket, _resp_ack.GetByteListFromObject());
+                        _tcpServer.Send(client.Socket, _resp_ack.GetByteListFromObject());
                         _resp_ack.Dispose();
                     }
 
@@ -546,7 +546,7 @@ namespace AccessTrackControlManager
                     string _Timezone = _data[1].ToString();
 
                     TCP_Messages.ServerToClientMessages.TimezoneStatus_SC _settZone = new TCP_Messages.ServerToClientMessages.TimezoneStatus_SC(_devID, _Timezone, _deviceManager.SetSchedule(_devID, _Timezone));
-                    _tpcServer.Send(client.Socket, _settZone.GetByteListFromObject());
+                    _tcpServer.Send(client.Socket, _settZone.GetByteListFromObject());
                     _settZone.Dispose();
 
 
@@ -564,13 +564,13 @@ namespace AccessTrackControlManager
                     foreach (string devID in deviceIDS)
                     {
                         _settZoneU = new TCP_Messages.ServerToClientMessages.UserTimezoneStatus_SC(devID, enrollNumber, timezoneId, false);
-                        _tpcServer.Send(client.Socket, _settZoneU.GetByteListFromObject());
+                        _tcpServer.Send(client.Socket, _settZoneU.GetByteListFromObject());
                         _settZoneU.Dispose();
                         System.Threading.Thread.Sleep(1000);
                     }
 
                     _settZoneU = new TCP_Messages.ServerToClientMessages.UserTimezoneStatus_SC("0", enrollNumber, timezoneId, true);
-                    _tpcServer.Send(client.Socket, _settZoneU.GetByteListFromObject());
+                    _tcpServer.Send(client.Socket, _settZoneU.GetByteListFromObject());
                     _settZoneU.Dispose();
                     break;
 
@@ -590,7 +590,7 @@ namespace AccessTrackControlManager
 
 
                     TCP_Messages.ServerToClientMessages.ResponseAcknowledge_SC _response_ack = new TCP_Messages.ServerToClientMessages.ResponseAcknowledge_SC(_devID, _mess);
-                    _tpcServer.Send(client.Socket, _response_ack.GetByteListFromObject());
+                    _tcpServer.Send(client.Socket, _response_ack.GetByteListFromObject());
                     _response_ack.Dispose();
 
                     break;
@@ -611,7 +611,7 @@ namespace AccessTrackControlManager
                         _mess = "Não foi possível alterar dados";
 
                     _response_ack = new TCP_Messages.ServerToClientMessages.ResponseAcknowledge_SC(_devID, _mess);
-                    _tpcServer.Send(client.Socket, _response_ack.GetByteListFromObject());
+                    _tcpServer.Send(client.Socket, _response_ack.GetByteListFromObject());
                     _response_ack.Dispose();
 
                     break;
@@ -632,7 +632,7 @@ namespace AccessTrackControlManager
                         _mess = "Não foi possível sincronizar evento";
 
                     _response_ack = new TCP_Messages.ServerToClientMessages.ResponseAcknowledge_SC(_devID, _mess);
-                    _tpcServer.Send(client.Socket, _response_ack.GetByteListFromObject());
+                    _tcpServer.Send(client.Socket, _response_ack.GetByteListFromObject());
                     _response_ack.Dispose();
                     break;
 
@@ -652,15 +652,15 @@ namespace AccessTrackControlManager
 
                     string[] _data12 = cmdMessage.Parameter.Split('|');
                     _devID = _data12[0].ToString();
-                    string pw1 = _data12[1].ToString();
-                    string pw2 = _data12[2].ToString();
-                    string pw3 = _data12[3].ToString();
-                    string pw4 = _data12[4].ToString();
-                    string pw5 = _data12[5].ToString();
-                    string pw6 = _data12[6].ToString();
-                    string sqty = _data12[7].ToString();
+                    string index = _data12[1].ToString();
+                    string doorId = _data12[2].ToString();
+                    string group1 = _data12[3].ToString();
+                    string group2 = _data12[4].ToString();
+                    string group3 = _data12[5].ToString();
+                    string group4 = _data12[6].ToString();
+                    string group5 = _data12[7].ToString();
 
-                    ok = _deviceManager.AddInbioMultiCard(_devID, pw1, pw2, pw3, pw4, pw5, pw6, sqty);
+                    ok = _deviceManager.AddInbioMultiCard(_devID, index, doorId, group1, group2, group3, group4, group5);
 
                     _mess = "";
 
@@ -670,7 +670,7 @@ namespace AccessTrackControlManager
                         _mess = "Não foi possível sincronizar a configuração";
 
                     _response_ack = new TCP_Messages.ServerToClientMessages.ResponseAcknowledge_SC(_devID, _mess);
-                    _tpcServer.Send(client.Socket, _response_ack.GetByteListFromObject());
+                    _tcpServer.Send(client.Socket, _response_ack.GetByteListFromObject());
                     _response_ack.Dispose();
                     break;
 
@@ -678,9 +678,9 @@ namespace AccessTrackControlManager
 
                     string[] _data13 = cmdMessage.Parameter.Split('|');
                     _devID = _data13[0].ToString();
-                    string mqty = _data13[1].ToString();
+                    index = _data13[1].ToString();
 
-                    ok = _deviceManager.DeleteInbioMultiCard(_devID, mqty);
+                    ok = _deviceManager.DeleteInbioMultiCard(_devID, index);
 
                     break;
 
@@ -689,7 +689,7 @@ namespace AccessTrackControlManager
                     _devID = cmdMessage.Parameter.ToString();
 
                     TCP_Messages.ServerToClientMessages.ReadInfo_SC _readinfo = new TCP_Messages.ServerToClientMessages.ReadInfo_SC(_deviceManager.ReadSystemInfo(_devID), 0);
-                    _tpcServer.Send(client.Socket, _readinfo.GetByteListFromObject());
+                    _tcpServer.Send(client.Socket, _readinfo.GetByteListFromObject());
                     System.Threading.Thread.Sleep(10);
 
                     break;
@@ -699,7 +699,7 @@ namespace AccessTrackControlManager
                     _devID = cmdMessage.Parameter.ToString();
 
                     _readinfo = new TCP_Messages.ServerToClientMessages.ReadInfo_SC(_deviceManager.ReadConfig(_devID), 1);
-                    _tpcServer.Send(client.Socket, _readinfo.GetByteListFromObject());
+                    _tcpServer.Send(client.Socket, _readinfo.GetByteListFromObject());
                     System.Threading.Thread.Sleep(10);
 
                     break;
@@ -722,7 +722,7 @@ namespace AccessTrackControlManager
                         _mess = "Não foi possível alterar a configuração!";
 
                     _response_ack = new TCP_Messages.ServerToClientMessages.ResponseAcknowledge_SC(_devID, _mess);
-                    _tpcServer.Send(client.Socket, _response_ack.GetByteListFromObject());
+                    _tcpServer.Send(client.Socket, _response_ack.GetByteListFromObject());
                     _response_ack.Dispose();
                     break;
                 default:
@@ -739,7 +739,7 @@ namespace AccessTrackControlManager
                 bool status = _deviceManager.IsDeviceConnected(deviceID);
 
                 TCP_Messages.ServerToClientMessages.StatusDevice_SC _statusDevice = new TCP_Messages.ServerToClientMessages.StatusDevice_SC(deviceID, status);
-                _tpcServer.Send(client.Socket, _statusDevice.GetByteListFromObject());
+                _tcpServer.Send(client.Socket, _statusDevice.GetByteListFromObject());
                 _statusDevice.Dispose();
             }
 
@@ -755,14 +755,14 @@ namespace AccessTrackControlManager
                     return false;
                 }
 
-                _deviceOwners[deviceID] = BuidMessageAdmin(adminUser, messageType);
+                _deviceOwners[deviceID] = BuildMessageAdmin(adminUser, messageType);
             }
 
             return true;
 
         }
 
-        private bool CanRealeaseDevice(string deviceID, TCPServer.StateObject adminUser)
+        private bool CanReleaseDevice(string deviceID, TCPServer.StateObject adminUser)
         {
             if (_deviceOwners.ContainsKey(deviceID))
             {
@@ -777,8 +777,8 @@ namespace AccessTrackControlManager
                 else
                 {
 
-                    TCP_Messages.ServerToClientMessages.ErrorDevice_SC _error = new TCP_Messages.ServerToClientMessages.ErrorDevice_SC(deviceID, "Erro ao libertar terminal");
-                    _tpcServer.Send(adminUser.Socket, _error.GetByteListFromObject());
+                    TCP_Messages.ServerToClientMessages.ErrorDevice_SC _error = new TCP_Messages.ServerToClientMessages.ErrorDevice_SC(deviceID, ErrorsTray.Error_FreeDevice);
+                    _tcpServer.Send(adminUser.Socket, _error.GetByteListFromObject());
                     _error.Dispose();
 
                     return false;
@@ -787,15 +787,15 @@ namespace AccessTrackControlManager
             else
             {
 
-                TCP_Messages.ServerToClientMessages.ErrorDevice_SC _error = new TCP_Messages.ServerToClientMessages.ErrorDevice_SC(deviceID, "Erro ao libertar terminal");
-                _tpcServer.Send(adminUser.Socket, _error.GetByteListFromObject());
+                TCP_Messages.ServerToClientMessages.ErrorDevice_SC _error = new TCP_Messages.ServerToClientMessages.ErrorDevice_SC(deviceID, ErrorsTray.Error_FreeDevice);
+                _tcpServer.Send(adminUser.Socket, _error.GetByteListFromObject());
                 _error.Dispose();
 
                 return false;
             }
         }
 
-        private MessageAdministrator BuidMessageAdmin(TCPServer.StateObject adminUser, TCP_Messages.ClientToServerMessages.CommandType messageType)
+        private MessageAdministrator BuildMessageAdmin(TCPServer.StateObject adminUser, TCP_Messages.ClientToServerMessages.CommandType messageType)
         {
 
             return new MessageAdministrator() { adminUser = adminUser, messageType = messageType, lastMessage = DateTime.Now };
@@ -841,7 +841,7 @@ namespace AccessTrackControlManager
                         offM = new TCP_Messages.ServerToClientMessages.OfflineMoviments_SC(
                             enrollNum, dwVerifyMode, dwInOUTMode, dwWorkCode, dwDate, endOfList, doorID, tnaEvent, eventType);
 
-                        _tpcServer.Send(adminUser.Socket, offM.GetByteListFromObject());
+                        _tcpServer.Send(adminUser.Socket, offM.GetByteListFromObject());
                         System.Threading.Thread.Sleep(10);
                     }
                     i++;
@@ -853,7 +853,7 @@ namespace AccessTrackControlManager
                 {
                     offM = new TCP_Messages.ServerToClientMessages.OfflineMoviments_SC(-1, 0, 0, "0", DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"), true, "-1", "-1", "-1");
 
-                    _tpcServer.Send(adminUser.Socket, offM.GetByteListFromObject());
+                    _tcpServer.Send(adminUser.Socket, offM.GetByteListFromObject());
                 }
 
 
@@ -864,7 +864,7 @@ namespace AccessTrackControlManager
 
                 offM = new TCP_Messages.ServerToClientMessages.OfflineMoviments_SC(-1, 0, 0, "0", DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"), true, "-1", "-1", "-1");
 
-                _tpcServer.Send(adminUser.Socket, offM.GetByteListFromObject());
+                _tcpServer.Send(adminUser.Socket, offM.GetByteListFromObject());
             }
 
         }
@@ -981,7 +981,7 @@ namespace AccessTrackControlManager
                     _log.Log.Debug("adminUser.Socket: " + adminUser.Socket);
                     _log.Log.Debug("devType: " + devType);
 
-                    _tpcServer.Send(adminUser.Socket, user.GetByteListFromObject(devType));
+                    _tcpServer.Send(adminUser.Socket, user.GetByteListFromObject(devType));
                     _log.Log.Debug("Send success");
                 }
 
@@ -993,7 +993,7 @@ namespace AccessTrackControlManager
             if (user == null || !user.EndOfList)
             {
                 user = new TCP_Messages.ServerToClientMessages.UsersOnTerminal_SC(-1, string.Empty, "0", 1, false, string.Empty, new DataTable(), true, -1, new DataTable());
-                _tpcServer.Send(adminUser.Socket, user.GetByteListFromObject(devType));
+                _tcpServer.Send(adminUser.Socket, user.GetByteListFromObject(devType));
             }
 
         }
