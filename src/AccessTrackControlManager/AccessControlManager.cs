@@ -143,7 +143,7 @@ namespace AccessTrackControlManager
                         DeviceConnections.DeviceConnection dc = (DeviceConnections.DeviceConnection)_deviceManager.DeviceList[key];
                         if (dc.Enable)
                         {
-                            bool deleteResult = _deviceManager.DeleteUsers(key, Convert.ToInt32(numEmployee));
+                            bool deleteResult = _deviceManager.DeleteUsers(key, numEmployee);
 
                             _acTrack.AccessLogger.Debug(string.Format("Result of delete number {0} From device {1}: {2}", numEmployee, dc.Name, deleteResult));
                         }
@@ -164,7 +164,7 @@ namespace AccessTrackControlManager
                         DeviceConnections.DeviceConnection dc = (DeviceConnections.DeviceConnection)_deviceManager.DeviceList[key];
                         if (dc.Enable)
                         {
-                            bool deleteResult = _deviceManager.SetUserDevice(key, Convert.ToInt32(numEmployee), true, true, true, false, true, 0, 0);
+                            bool deleteResult = _deviceManager.SetUserDevice(key, numEmployee, true, true, true, false, true, 0, 0);
 
                             _acTrack.AccessLogger.Debug(string.Format("Result of reactivate number {0} From device {1}: {2}", numEmployee, dc.Name, deleteResult));
                         }
@@ -333,9 +333,7 @@ namespace AccessTrackControlManager
             _acTrack.AccessLogger.Debug("NewMoviment");
             Employees e = new Employees();
             Moviments mov = new Moviments();
-            EmployeeMoviments employeeMoviments = new EmployeeMoviments();
             string idEmployee = "0";
-            ArrayList warnings = new ArrayList();
             string movGALVANOREmployee = string.Empty;
             TimeSpan timeSpan = TimeSpan.Parse(date.ToLongTimeString());
 
@@ -355,7 +353,6 @@ namespace AccessTrackControlManager
                     if (!hasDuplicated)
                     {
                         Doors d = new Doors();
-                        EmployeeMoviments emp_movs = new EmployeeMoviments();
 
                         e.LoadEmployeeData(enrollNumber);
 
@@ -478,7 +475,7 @@ UPDATE [MovimentsFromDevice] SET description = '{0}', updatedAt = '{1}' WHERE id
                             foreach (DataRow drMov in dtNewMovsOnly.Rows)
                             {
                                 int verifyMode = Convert.ToInt32(drMov["dwVerifyMode"]);
-                                DateTime inOutIme = Convert.ToDateTime(drMov["dwDate"]);
+                                DateTime inOutTime = Convert.ToDateTime(drMov["dwDate"]);
                                 int enrollNumber = Convert.ToInt32(drMov["dwEnrollNumber"]);
                                 int inAndOut = Convert.ToInt32(drMov["dwInOUTMode"]);
 
@@ -512,7 +509,7 @@ UPDATE [MovimentsFromDevice] SET description = '{0}', updatedAt = '{1}' WHERE id
                                 }
                                 catch { }
 
-                                NewMoviment(dc.IdDevice, verifyMode, inOutIme, enrollNumber, inAndOut, valid, doorID, tnaEvent, eventType, workCode);
+                                NewMoviment(dc.IdDevice, verifyMode, inOutTime, enrollNumber, inAndOut, valid, doorID, tnaEvent, eventType, workCode);
                             }
                         }
                     }
