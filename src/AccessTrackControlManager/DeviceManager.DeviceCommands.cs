@@ -9,6 +9,7 @@ namespace AccessTrackControlManager
     using System.Windows.Forms;
     using AccessLogic;
     using DeviceConnections;
+    using AccessTrackControlManager.VisitorsManager;
 
     public partial class DeviceManager
     {
@@ -517,19 +518,18 @@ namespace AccessTrackControlManager
             {
                 if (dev.Rows[i]["type"].ToString() == DeviceConnections.DeviceConnection.oidDevicesTypeZKInbio)
                 {
-                    string ip = dev.Rows[i]["idDevices"].ToString();
-                    if (_deviceList.ContainsKey(ip))
+                    string idDevice = dev.Rows[i]["idDevices"].ToString();
+                    if (_deviceList.ContainsKey(idDevice))
                     {
-                        DeviceConnection dc = (DeviceConnection)_deviceList[ip];
-                        AccessLogic.AccessDevices.Devices devdeve = new AccessLogic.AccessDevices.Devices();
+                        DeviceConnection dc = (DeviceConnection)_deviceList[idDevice];
                         if (dc.DeviceType == DeviceConnection.DevicesType.tmInBio260)
                         {
-                            DataTable dt = devdeve.GetUsersInDevice(ip);
+                            DataTable dt = devices.GetUsersInDevice(idDevice);
                             if (dt == null)
                             {
                                 return;
                             }
-                            DataTable dtv = devdeve.GetVisitorsInDevice(ip);
+                            DataTable dtv = devices.GetVisitorsInDevice(idDevice);
                             if (dtv == null)
                             {
                                 return;
@@ -716,7 +716,7 @@ namespace AccessTrackControlManager
                     || dc.DeviceType == DeviceConnection.DevicesType.V30
                     || dc.DeviceType == DeviceConnection.DevicesType.Vista120NL)
                 {
-                    int iGroup = 0x300;
+                    int fingerPrintByteSize = (int)VisitorsControl.DevicesFingerprintsIDs.kFingerprintIDAllFingersInOne;
                     int iPassword = -1;
                     try
                     {
@@ -726,7 +726,7 @@ namespace AccessTrackControlManager
                     {
                     }
 
-                    int timzon = 255;
+                    int timeZone = (int)VisitorsControl.UserGroup.AllUserGroups;
                     bool fcp = true;
                     if (Convert.ToBoolean(System.Configuration.ConfigurationManager.AppSettings["FCP"]))
                     {
@@ -741,7 +741,7 @@ namespace AccessTrackControlManager
                             ac.LoadAccessTimeZone(dtvisitor.Rows[0]["idTimeZones"].ToString());
                             if (ac.NumberTimeZones != 1)
                             {
-                                timzon = ac.NumberTimeZones;
+                                timeZone = ac.NumberTimeZones;
                             }
                         }
                         else
@@ -760,7 +760,7 @@ namespace AccessTrackControlManager
                                     ac.LoadAccessTimeZone(dtvisitor.Rows[0]["idTimeZones"].ToString());
                                     if (ac.NumberTimeZones != 1)
                                     {
-                                        timzon = ac.NumberTimeZones;
+                                        timeZone = ac.NumberTimeZones;
                                     }
                                 }
                             }
@@ -769,7 +769,7 @@ namespace AccessTrackControlManager
 
                     if (fcp)
                     {
-                        success = dc.SetCompleteUserInfo(enrollNumber, name, iPassword, hasAccess, previlege, card, al.Count, FingerprintsToBytes(al, iGroup), adminLevel, timzon, new byte[0]);
+                        success = dc.SetCompleteUserInfo(enrollNumber, name, iPassword, hasAccess, previlege, card, al.Count, FingerprintsToBytes(al, fingerPrintByteSize), adminLevel, timeZone, new byte[0]);
                     }
                 }
 

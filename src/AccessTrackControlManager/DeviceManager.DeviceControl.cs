@@ -408,14 +408,14 @@ namespace AccessTrackControlManager
                                     number = CommonMethods.ConvertInemToDeviceNumber(number);
                                 }
 
-                                int device_id = (int)VisitorsControl.DevicesFingerprintsIDs.kFingerprintIDAllFingersInOne; ////768
-                                int user_id = ((int)timezones[0] == (int)VisitorsControl.UserGroup.None) ?
+                                int fingerPrintByteSize = (int)VisitorsControl.DevicesFingerprintsIDs.kFingerprintIDAllFingersInOne; ////768
+                                int userGroup = ((int)timezones[0] == (int)VisitorsControl.UserGroup.None) ?
                                                 (int)VisitorsControl.UserGroup.AllUserGroups : (int)timezones[0];
 
                                 ret = device.SetCompleteUserInfo(number, name, intPass,access,
                                     privilege, card, fingerArray.Count,
-                                    FingerprintsToBytes(fingerArray, device_id),
-                                    pass, user_id, new Byte[0]);
+                                    FingerprintsToBytes(fingerArray, fingerPrintByteSize),
+                                    pass, userGroup, new Byte[0]);
 
                             }
                             else
@@ -570,14 +570,14 @@ namespace AccessTrackControlManager
                                 }
 
 
-                                int device_id = (int)VisitorsControl.DevicesFingerprintsIDs.kFingerprintIDAllFingersInOne; ////768
-                                int user_id = ((int)timezones[0] == (int)VisitorsControl.UserGroup.None) ?
+                                int fingerPrintByteSize = (int)VisitorsControl.DevicesFingerprintsIDs.kFingerprintIDAllFingersInOne; ////768
+                                int userGroup = ((int)timezones[0] == (int)VisitorsControl.UserGroup.None) ?
                                                 (int)VisitorsControl.UserGroup.AllUserGroups : (int)timezones[0];
 
                                 ret = MyDevice.SetCompleteUserInfo(number, name, intPass, access,
                                     privilege, card, fingerArray.Count,
-                                    FingerprintsToBytes(fingerArray, device_id),
-                                    pass, user_id, new Byte[0]);
+                                    FingerprintsToBytes(fingerArray, fingerPrintByteSize),
+                                    pass, userGroup, new Byte[0]);
 
                             }
                             else

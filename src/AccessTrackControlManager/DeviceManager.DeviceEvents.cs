@@ -102,7 +102,6 @@ namespace AccessTrackControlManager
             _acTrack.AccessLogger.Debug("processing tag id : " + cardNum);
 
             ReadedTagsManager readedTagsManager = null;
-            Devices device = new Devices();
             CardRequisition cardRequisition = new CardRequisition();
 
 
@@ -400,25 +399,25 @@ namespace AccessTrackControlManager
                             Schedules schedules = new Schedules();
 
                             // Get Visitor schedules dictionary
-                            DataTable dtEmpsSchedules = schedules.GetTimeZonesVisitorsSchedulesDate(dtVisitors.Rows[0]["idVisitors"].ToString(), idDevice, DateTime.Now);
+                            DataTable dtVisitorSchedules = schedules.GetTimeZonesVisitorsSchedulesDate(dtVisitors.Rows[0]["idVisitors"].ToString(), idDevice, DateTime.Now);
 
-                            if (dtEmpsSchedules != null && dtEmpsSchedules.Rows.Count > 0)
+                            if (dtVisitorSchedules != null && dtVisitorSchedules.Rows.Count > 0)
                             {
                                 // Get Employees schedules dictionary
                                 AccessTimeZone accTimeZone = new AccessTimeZone();
-                                accTimeZone.LoadAccessTimeZone(dtEmpsSchedules.Rows[0]["idTimeZones"].ToString());
-                                Hashtable empSchedulesCollection = accTimeZone.ConvertSchedulesCollection();
+                                accTimeZone.LoadAccessTimeZone(dtVisitorSchedules.Rows[0]["idTimeZones"].ToString());
+                                Hashtable visitorSchedulesCollection = accTimeZone.ConvertSchedulesCollection();
 
 
                                 // Initialize day of week fro now
                                 DayOfWeek nowDayOfWeek = DateTime.Now.DayOfWeek;
-                                foreach (DayOfWeek currentDayFromSchedules in empSchedulesCollection.Keys) // Iterate through all the possible day of week
+                                foreach (DayOfWeek currentDayFromSchedules in visitorSchedulesCollection.Keys) // Iterate through all the possible day of week
                                 {
 
                                     if (nowDayOfWeek == currentDayFromSchedules) // Verify if day of week from now is the day of week on devices employee schedule
                                     {
 
-                                        DayScheduleBlockCollection deviceDayOfWeekBlocks = (DayScheduleBlockCollection)empSchedulesCollection[currentDayFromSchedules];
+                                        DayScheduleBlockCollection deviceDayOfWeekBlocks = (DayScheduleBlockCollection)visitorSchedulesCollection[currentDayFromSchedules];
                                         DayScheduleBlock auxSDB = new DayScheduleBlock();
                                         for (int i = 0; i < deviceDayOfWeekBlocks.Count; i++)
                                         {

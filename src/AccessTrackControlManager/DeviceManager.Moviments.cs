@@ -385,11 +385,11 @@ namespace AccessTrackControlManager
         {
             message = new TCP_Messages.ServerToClientMessages.OnlineMoviments_SC();
 
-            if (DateTime.Now < _lastBioMaxLastVisitorProcess.AddSeconds(3))
+            if (DateTime.Now < _lastVisitorProcess.AddSeconds(3))
             {
                 _acTrack.AccessLogger.Debug("Ignore moviment");
             }
-            _lastBioMaxLastVisitorProcess = DateTime.Now;
+            _lastVisitorProcess = DateTime.Now;
 
             _acTrack.AccessLogger.Debug("RegisterProcessedVisitorMoviment");
             objVis.CardReq = cardReq;

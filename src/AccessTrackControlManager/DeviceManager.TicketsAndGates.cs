@@ -313,7 +313,7 @@ namespace AccessTrackControlManager
                         }
                         string idDeviceClose = gateRow["idDeviceClose"].ToString();
                         string relayCloseString = gateRow["relayClose"].ToString();
-                        bool openHolidayString = Convert.ToBoolean(gateRow["openHolidays"]);
+                        bool openHolidays = Convert.ToBoolean(gateRow["openHolidays"]);
                         DateTime lastOpen = DateTime.Now.AddDays(-1);
                         try
                         {
@@ -430,7 +430,7 @@ namespace AccessTrackControlManager
                     {
                         relayClose = 4;
                     }
-                    bool openHolidayString = Convert.ToBoolean(gateRow["openHolidays"]);
+                    bool openHolidays = Convert.ToBoolean(gateRow["openHolidays"]);
                     DateTime lastOpen = DateTime.Now.AddDays(-1);
                     try
                     {
@@ -574,9 +574,9 @@ namespace AccessTrackControlManager
                         if (employeeRows != null && employeeRows.Rows.Count > 0)
                         {
                             int empNumber = Convert.ToInt32(employeeRows.Rows[0]["number"]);
-                            Doors dt = new Doors();
+                            Doors doors = new Doors();
                             Hashtable doorsGroupsHash = new Hashtable();
-                            doorsGroupsHash = dt.GetDeviceDoors(doorsGroupsHash, e.IdDevice);
+                            doorsGroupsHash = doors.GetDeviceDoors(doorsGroupsHash, e.IdDevice);
                             bool hasAccess = employees.HasEmployeeAccess(empNumber, e.IdDevice, DateTime.Now, 1, (Doors)((Hashtable)doorsGroupsHash[e.IdDevice])[-1], _acTrack.Param.AllowAccessOnHolidays, _acTrack.Param.AllowAccessOnVacations, _acTrack.Param.AllowAccessOnAbsences, false, _acTrack.Param.ToleranceEntry, _acTrack.Param.ToleranceOut, true, true, -1, -1, -1, -1, "-1");
                             if (hasAccess)
                             {

@@ -18,6 +18,7 @@ using PanelDeviceConnection;
 using AccessLogic;
 using System.Net;
 using NetworkServerComunication;
+using AccessTrackControlManager.VisitorsManager;
 
 namespace AccessTrackControlManager
 {
@@ -252,7 +253,7 @@ namespace AccessTrackControlManager
                         device.DeviceType == DeviceConnection.DevicesType.Virdi_Face_Station ||
                         device.DeviceType == DeviceConnection.DevicesType.Nitgen_Hamster_FXII)
                     {
-                        int fingerPrintByteSize = 768;
+                        int fingerPrintByteSize = (int)VisitorsControl.DevicesFingerprintsIDs.kFingerprintIDAllFingersInOne;
 
                         int tempPassword = -1;
                         try
@@ -262,7 +263,7 @@ namespace AccessTrackControlManager
                         catch
                         { }
 
-                        int timeZone = 255; //255 always allow
+                        int timeZone = (int)VisitorsControl.UserGroup.AllUserGroups; //always allow
 
                         bool emploScheduleFCP = true;
                         if (Convert.ToBoolean(ConfigurationManager.AppSettings["FCP"]))
@@ -487,7 +488,6 @@ namespace AccessTrackControlManager
                                             DateTime.Now, deviceID);
                             if (dtTimeZonePersonalize != null && dtTimeZonePersonalize.Rows.Count > 0)
                             {
-                                AccessLogic.AccessEntities.AccessTimeZone acTimeZoneNumber = new AccessLogic.AccessEntities.AccessTimeZone();
                                 TimeZone = dtTimeZonePersonalize.Rows[0]["idTimeZones"].ToString();
                             }
 

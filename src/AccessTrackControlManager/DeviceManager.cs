@@ -42,7 +42,7 @@ namespace AccessTrackControlManager
         private Dictionary<string, AccessLogic.AccessDevices.Doors.DoorMovType> _currentMovimentDevice;
         private Dictionary<string, Hashtable> _deviceDigitalInputs;
         private Dictionary<string, SirenePlayer> _devicesSirenes;
-        private DateTime _lastBioMaxLastVisitorProcess;
+        private DateTime _lastVisitorProcess;
 
         #endregion
 
@@ -92,7 +92,7 @@ namespace AccessTrackControlManager
         private void BuildPanelsList()
         {
             AccessLogic.AccessEntities.ParkingLotsPanels paneis = new AccessLogic.AccessEntities.ParkingLotsPanels();
-            AccessLogic.ParkingLotsPanelsCollection dt = paneis.GetAllParkingLotsPanelsColl();
+            AccessLogic.ParkingLotsPanelsCollection panelsCollection = paneis.GetAllParkingLotsPanelsColl();
             _panelsList = new Dictionary<string, PanelDeviceConnection.PanelConnection>();
 
             try
@@ -100,12 +100,12 @@ namespace AccessTrackControlManager
 
                 #region add panels in the list
 
-                for (int x = 0; x < dt.Count; x++)
+                for (int x = 0; x < panelsCollection.Count; x++)
                 {
-                    if (!_panelsList.ContainsKey(dt[x].DisplayPanel.IdPanels))
+                    if (!_panelsList.ContainsKey(panelsCollection[x].DisplayPanel.IdPanels))
                     {
-                        _panelsList.Add(dt[x].DisplayPanel.IdPanels,
-                              new PanelConnection(dt[x].DisplayPanel.IpAdress, dt[x].DisplayPanel.Port));
+                        _panelsList.Add(panelsCollection[x].DisplayPanel.IdPanels,
+                              new PanelConnection(panelsCollection[x].DisplayPanel.IpAdress, panelsCollection[x].DisplayPanel.Port));
                     }
                 }
 
@@ -141,7 +141,7 @@ namespace AccessTrackControlManager
         public void BuildDeviceList()
         {
             _acTrack.AccessLogger.Debug("BuildDeviceList 1");
-            bool supremaActivated = false;
+            bool kimaldiUdpActivated = false;
             bool virdiActivated = false;
 
             // For each device id in the hash access device hash table get a instance for your device and add it to the instance hash
@@ -185,11 +185,11 @@ namespace AccessTrackControlManager
 
                     if (Convert.ToBoolean(ConfigurationManager.AppSettings["kimaldiUdpCommunication"]))
                     {
-                        if (!supremaActivated)
+                        if (!kimaldiUdpActivated)
                         {
                             #region initialize kimaldi UDP event
                             RegisterEvents(devConn, devType);
-                            supremaActivated = true;
+                            kimaldiUdpActivated = true;
                             _deviceList.Add(devConn.IdDevice, devConn);
                             devConn.ConnectEthernet();
                             #endregion
@@ -216,11 +216,11 @@ namespace AccessTrackControlManager
 
                     foreach (string key in _deviceDoors.Keys)
                     {
-                        Hashtable dtmp = (Hashtable)_deviceDoors[key];
-                        foreach (int doorNumber in dtmp.Keys)
+                        Hashtable deviceDoors = (Hashtable)_deviceDoors[key];
+                        foreach (int doorNumber in deviceDoors.Keys)
                         {
-                            AccessLogic.AccessDevices.Doors gtm = (AccessLogic.AccessDevices.Doors)dtmp[doorNumber];
-                            _acTrack.AccessLogger.Debug("door for id Device : " + key + " doorType : " + gtm.DoorTypeName + " idDoorType : " + gtm.IdDoor);
+                            AccessLogic.AccessDevices.Doors door = (AccessLogic.AccessDevices.Doors)deviceDoors[doorNumber];
+                            _acTrack.AccessLogger.Debug("door for id Device : " + key + " doorType : " + door.DoorTypeName + " idDoorType : " + door.IdDoor);
                         }
                     }
                     
@@ -446,9 +446,9 @@ namespace AccessTrackControlManager
                         new DisconnectDevice(_device_OnDisconnect);
                     if (timerTagInbioSchedule == null)
                     {
-                        Gates GatesDT = new Gates();
-                        DataTable DTGates = GatesDT.GetGatesDetailsByDevice(_device.IdDevice);
-                        if (DTGates != null && DTGates.Rows.Count > 0)
+                        Gates gates = new Gates();
+                        DataTable gateRows = gates.GetGatesDetailsByDevice(_device.IdDevice);
+                        if (gateRows != null && gateRows.Rows.Count > 0)
                         {
                             TimerCallback timerCallback = new TimerCallback(_device_OnInbioReaderSchedule);
                             timerTagInbioSchedule = new Timer(timerCallback, null, 5000, 30000);
@@ -570,8 +570,7 @@ namespace AccessTrackControlManager
             KimaldiKeyboardManager.KeyboardManager keyMan =
                 (KimaldiKeyboardManager.KeyboardManager)_devicesKeyManagers[device.IdDevice];
 
-            KimaldiKeyboardManager.KeyboardManager.AutenticationType aType =
-                  ((KimaldiKeyboardManager.KeyboardManager)_devicesKeyManagers[device.IdDevice]).AutType;
+            KimaldiKeyboardManager.KeyboardManager.AutenticationType aType = keyMan.AutType;
 
             if (aType == KeyboardManager.AutenticationType.Card_Only)
             {
@@ -629,10 +628,9 @@ namespace AccessTrackControlManager
                 case DeviceConnection.KimaldiKey.Cancel:
                     keyMan.ResetInfoListen();
                     keyMan.WriteToLCDDefaultMessage();
-                    if (((KimaldiKeyboardManager.KeyboardManager)_devicesKeyManagers[device.IdDevice]).AutType ==
-                        KeyboardManager.AutenticationType.Card)
+                    if (keyMan.AutType == KeyboardManager.AutenticationType.Card)
                     {
-                        ((KimaldiKeyboardManager.KeyboardManager)_devicesKeyManagers[device.IdDevice]).StopKeysListen();
+                        keyMan.StopKeysListen();
                     }
                     _readedCardNumber = "0";
                     break;
@@ -693,11 +691,11 @@ namespace AccessTrackControlManager
             }
             #endregion
             #region process moviment insert and bio log
-            AccessLogic.AccessDevices.Doors _doorDT = GetFirstDeviceDoor(e.IdDevice);
+            AccessLogic.AccessDevices.Doors firstDoor = GetFirstDeviceDoor(e.IdDevice);
             ProcessNewMoviment(0, userID, e.IdDevice, _devConnection.Ip,
                 DateTime.Now,
                 AccessLogic.AccessDevices.Devices.GetDeviceName(_acTrack.Devs.DtDevices, e.IdDevice),
-                1, _doorDT, true, cardRequisiton, new Hashtable(), e.CommonIdDevice, -1, -1, -1, "-1");
+                1, firstDoor, true, cardRequisiton, new Hashtable(), e.CommonIdDevice, -1, -1, -1, "-1");
             #endregion
 
             #endregion
