@@ -12,6 +12,7 @@ using AccessLogic;
 using AccessLogic.AccessCore;
 using AccessTrackControlManager;
 using TCP_Messages.ClientToServerMessages;
+using TCP_Messages.ServerToClientMessages;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -141,11 +142,15 @@ namespace Tests
     {
         private readonly TcpClient _client = new TcpClient();
         private readonly BlockingCollection<object> _messages = new BlockingCollection<object>();
+        private readonly ManualResetEventSlim _served = new ManualResetEventSlim();
 
+        /// <summary>Connects and waits until the server answers the console, so that it misses no later broadcast.</summary>
         public AdminConsole(int port)
         {
             _client.Connect(IPAddress.Loopback, port);
             new Thread(Read) { IsBackground = true }.Start();
+            Command(CommandType.GetStatusDevice, string.Empty);
+            Assert.True(_served.Wait(8000), "the server did not answer the console");
         }
 
         public void SendBytes(byte[] data)
@@ -205,7 +210,13 @@ namespace Tests
                 while (true)
                 {
                     byte[] data = reader.ReadBytes(reader.ReadInt32());
-                    _messages.Add(new BinaryFormatter().Deserialize(new MemoryStream(data)));
+                    object message = new BinaryFormatter().Deserialize(new MemoryStream(data));
+                    if (!_served.IsSet && message is StatusDevice_SC && ((StatusDevice_SC)message).DeviceID.Length == 0)
+                    {
+                        _served.Set();
+                        continue;
+                    }
+                    _messages.Add(message);
                 }
             }
             catch (Exception)
