@@ -88,6 +88,11 @@ namespace Tests
             uhf.Send("schedule");
             Assert.Equal("relay 2 open 5", uhf.WaitLine("relay"));
             Assert.True(Convert.ToDateTime(Gate("uhf")["lastClose"]) > Convert.ToDateTime(Gate("uhf")["lastOpen"]));
+            Server.Sql("UPDATE Gates SET open" + DateTime.Now.DayOfWeek + " = 1, closeGateTime" + DateTime.Now.DayOfWeek + " = '00:00:00', lastOpen = @p0, lastClose = @p1",
+                DateTime.Now.AddMinutes(-5), DateTime.Now.AddDays(-1));
+            uhf.Send("schedule");
+            Assert.Equal("relay 2 open 5", uhf.WaitLine("relay"));
+            Assert.Null(uhf.WaitLine("relay", 500));
         }
 
         [Fact]

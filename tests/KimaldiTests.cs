@@ -61,6 +61,7 @@ namespace Tests
         [Fact]
         public void CardsOfEmployeesAndVisitorRequisitionsAreDecidedLikeVerifies()
         {
+            Server.Sql("INSERT INTO Parameters VALUES ('timeBetweenMovs', '0')");
             AdminConsole console = Start();
             _controller.Send("card 555000 1");
             Assert.Equal("relay 1 open 5", _controller.WaitLine("relay"));
@@ -68,6 +69,9 @@ namespace Tests
             _controller.Send("card 777 1");
             Assert.Equal("relay 1 open 5", _controller.WaitLine("relay"));
             Assert.Equal("Visita", console.Receive<OnlineMoviments_SC>().Name);
+            Thread.Sleep(1100);
+            _controller.Send("card 777 1");
+            Assert.Null(console.Receive<OnlineMoviments_SC>(message => message.Name == "Visita", 1000));
             _controller.Send("card 123 1");
             Assert.Equal("relay 2 open 1", _controller.WaitLine("relay"));
             Assert.Equal("Anónimo", console.Receive<OnlineMoviments_SC>().Name);
@@ -135,9 +139,10 @@ namespace Tests
             Server.Setting("ticketWebServiceUrl", "http://127.0.0.1:" + port + "/ticket?number=");
             try
             {
-                Start();
+                AdminConsole console = Start();
                 _controller.Send("card 1001 1");
                 Assert.Equal("relay 1 open 5", _controller.WaitLine("relay"));
+                Assert.Equal("1001", console.Receive<OnlineMoviments_SC>().Number);
                 _controller.Send("card 1002 1");
                 Assert.Equal("relay 2 open 1", _controller.WaitLine("relay"));
             }
@@ -214,6 +219,8 @@ namespace Tests
         {
             Server.Setting("emergencyDoorIdDevice", "kc");
             Server.Setting("sireneRelay", null);
+            Server.Setting("sensorPlaySirene", null);
+            Server.Setting("timeStopPlaying", "200");
             log4net.Appender.MemoryAppender log = new log4net.Appender.MemoryAppender();
             log4net.Config.BasicConfigurator.Configure(log);
             try
@@ -222,6 +229,8 @@ namespace Tests
                 _controller.Send("inputs 0 1 0 1");
                 Assert.Equal("relay 4 on", _controller.WaitLine("relay 4"));
                 Assert.False(console.Receive<DoorStatus_SC>().Opened);
+                _controller.Send("inputs 0 1 1 0");
+                Assert.Null(_controller.WaitLine("relay 4", 1000));
                 _controller.Send("inputs 0 0 1 0");
                 DoorStatus_SC emergency = console.Receive<DoorStatus_SC>();
                 Assert.Equal("kc", emergency.IdDoor);
@@ -239,6 +248,8 @@ namespace Tests
                 log4net.LogManager.GetRepository().ResetConfiguration();
                 Server.Setting("emergencyDoorIdDevice", null);
                 Server.Setting("sireneRelay", "4");
+                Server.Setting("sensorPlaySirene", "2");
+                Server.Setting("timeStopPlaying", null);
                 Server.Setting("useActivateRelaySirene", null);
             }
         }

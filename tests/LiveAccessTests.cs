@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Data;
+using System.Globalization;
 using System.Linq;
 using System.Reflection;
 using System.Threading;
@@ -221,7 +222,10 @@ namespace Tests
             terminal.Send("verify 1 1 1");
             Assert.NotNull(terminal.WaitLine("relay"));
             Server.Sql("DELETE FROM Moviments WHERE idEmployees = 'e1'");
+            CultureInfo culture = Thread.CurrentThread.CurrentCulture;
+            Thread.CurrentThread.CurrentCulture = new CultureInfo("en-US");
             typeof(AccessTrackControlManager.AccessControlManager).GetMethod("DownloadDeviceAttLogs", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(_server.Manager, null);
+            Thread.CurrentThread.CurrentCulture = culture;
             Assert.Equal(1L, Moviments("idEmployees", "e1").Rows[0]["doorID"]);
 
             terminal.Send("verify 7 1 1");

@@ -335,7 +335,7 @@ namespace AccessTrackControlManager
             Moviments mov = new Moviments();
             string idEmployee = "0";
             string movGALVANOREmployee = string.Empty;
-            TimeSpan timeSpan = TimeSpan.Parse(date.ToLongTimeString());
+            TimeSpan timeSpan = date.TimeOfDay;
 
             DataTable dtEmpMain = e.GetEmployeeFromNumber(enrollNumber, false);
             if (dtEmpMain != null)

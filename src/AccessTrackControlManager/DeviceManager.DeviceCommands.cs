@@ -563,8 +563,10 @@ namespace AccessTrackControlManager
                             dev.SetUserAuthorize(enrollNumber.ToString(), ac.NumberTimeZones.ToString(), doorsInBio);
                         }
                     }
-                    catch
-                    { }
+                    catch (Exception ex)
+                    {
+                        _acTrack.AccessLogger.Warn("ScheduleToInBio: user " + enrollNumber + " not authorized, timezone " + tz, ex);
+                    }
                 }
             }
             catch (Exception ex)

@@ -29,7 +29,7 @@ namespace AccessTrackControlManager
         {
             try
             {
-                return Convert.ToInt32(System.Configuration.ConfigurationManager.AppSettings["sensorPlaySirene"]);
+                return int.Parse(System.Configuration.ConfigurationManager.AppSettings["sensorPlaySirene"]);
             }
             catch (Exception e)
             {

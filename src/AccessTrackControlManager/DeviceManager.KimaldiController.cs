@@ -403,7 +403,7 @@ namespace AccessTrackControlManager
             }
             catch (Exception ex)
             {
-                _acTrack.AccessLogger.Fatal("Error on digital input!!");
+                _acTrack.AccessLogger.Fatal("Error on digital input!!", ex);
             }
    
         }
@@ -565,7 +565,7 @@ namespace AccessTrackControlManager
         {
             try
             {
-                return Convert.ToInt32(ConfigurationManager.AppSettings["sensorStopSirene"]);
+                return int.Parse(ConfigurationManager.AppSettings["sensorStopSirene"]);
             }
             catch (Exception ex)
             {

@@ -246,7 +246,7 @@ namespace AccessTrackControlManager
 
             // check if user meets schedules rules
             bool mustCheckEmployeeSchedules = true;
-            RegisterProcessedExternalTicketMoviment(out message, objVis, cardReq, validTicket, movimentDate, idDevice, verifyMethod, accessDoor, accessDoneByDoor, deviceName, deviceFromList, true, mustCheckEmployeeSchedules, commonIdDevice, isDigInput1ON, sirenePlay);
+            RegisterProcessedExternalTicketMoviment(out message, objVis, cardReq, validTicket, ticketNumber, movimentDate, idDevice, verifyMethod, accessDoor, accessDoneByDoor, deviceName, deviceFromList, true, mustCheckEmployeeSchedules, commonIdDevice, isDigInput1ON, sirenePlay);
 
             if (accessDoneByDoor)
             {
@@ -329,11 +329,10 @@ namespace AccessTrackControlManager
         }
 
         private void RegisterProcessedExternalTicketMoviment(out TCP_Messages.ServerToClientMessages.OnlineMoviments_SC message,
-                                                                    Visitors objVis, CardRequisition cardReq, bool accessGranted, DateTime movimentDate, string idDevice, int verifyMethod,
+                                                                    Visitors objVis, CardRequisition cardReq, bool accessGranted, string ticketNumber, DateTime movimentDate, string idDevice, int verifyMethod,
                                                                     Doors accessDoor, bool accessDoneByDoor, string deviceName, DeviceConnection objDevice, bool mustOpenCloseDoor,
                                                                     bool mustCheckAccessSchedules, string commonIdDevice, bool playSirene, SirenePlayer sirenePlay)
         {
-            int enrollNumber = 1;
             objVis.CardReq = cardReq;
             message = new TCP_Messages.ServerToClientMessages.OnlineMoviments_SC();
             VisitorMoviments objVisMoviment = new VisitorMoviments();
@@ -367,7 +366,7 @@ namespace AccessTrackControlManager
 
             message = new TCP_Messages.ServerToClientMessages.OnlineMoviments_SC(
                 movimentDate.ToString("yyyy-MM-dd HH:mm:ss"),
-                enrollNumber.ToString(),
+                ticketNumber,
                 objVis.Name,
                 Moviments.GetMovimentTypeStr(objVis.VisitorMovs.MovimentType),
                 deviceName,
@@ -388,6 +387,7 @@ namespace AccessTrackControlManager
             if (DateTime.Now < _lastVisitorProcess.AddSeconds(3))
             {
                 _acTrack.AccessLogger.Debug("Ignore moviment");
+                return;
             }
             _lastVisitorProcess = DateTime.Now;
 
@@ -441,7 +441,7 @@ namespace AccessTrackControlManager
                     int iSleepSeconds = 5;
                     try
                     {
-                        iSleepSeconds = Convert.ToInt32(ConfigurationManager.AppSettings["MultipleOpensTimeToSleep"]);
+                        iSleepSeconds = int.Parse(ConfigurationManager.AppSettings["MultipleOpensTimeToSleep"]);
                     }
                     catch
                     {

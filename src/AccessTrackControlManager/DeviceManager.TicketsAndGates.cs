@@ -477,6 +477,7 @@ namespace AccessTrackControlManager
                         {
                             if (lastClose < lastOpen)
                             {
+                                processCloseOpen = false;
                                 gates.UpdateGatesLastClose(gateRow["idGates"].ToString(), DateTime.Now);
 
                                 DeviceConnection device = (DeviceConnection)_deviceList[idDeviceClose];

@@ -614,7 +614,7 @@ namespace AccessTrackControlManager
             int timerTime = 10000;
             try
             {
-                timerTime = Convert.ToInt32(ConfigurationManager.AppSettings["sensorTimer"]);
+                timerTime = int.Parse(ConfigurationManager.AppSettings["sensorTimer"]);
             }
             catch
             {
@@ -628,7 +628,7 @@ namespace AccessTrackControlManager
             int timeOut = 3;
             try
             {
-                timeOut = Convert.ToInt32(ConfigurationManager.AppSettings["timeOutCounts"]);
+                timeOut = int.Parse(ConfigurationManager.AppSettings["timeOutCounts"]);
             }
             catch
             {
@@ -641,7 +641,7 @@ namespace AccessTrackControlManager
             int timeOut = 10000;
             try
             {
-                timeOut = Convert.ToInt32(ConfigurationManager.AppSettings["cancelaCloseTimeOut"]);
+                timeOut = int.Parse(ConfigurationManager.AppSettings["cancelaCloseTimeOut"]);
             }
             catch
             {
@@ -710,7 +710,7 @@ namespace AccessTrackControlManager
             int sensor = 3;
             try
             {
-                sensor = Convert.ToInt32(ConfigurationManager.AppSettings["emergencyDoorSensor"]);
+                sensor = int.Parse(ConfigurationManager.AppSettings["emergencyDoorSensor"]);
             }
             catch
             {

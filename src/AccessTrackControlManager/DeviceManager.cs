@@ -83,7 +83,7 @@ namespace AccessTrackControlManager
             int time = 2000;
             try
             {
-                time = Convert.ToInt32(ConfigurationManager.AppSettings["timeCancelaClose"]);
+                time = int.Parse(ConfigurationManager.AppSettings["timeCancelaClose"]);
             }
             catch { time = 2000; }
             return time;
