@@ -53,6 +53,7 @@ namespace AccessLogic.AccessDevices
             DataTable dt = DataBase.Query("SELECT idTimeZones FROM DevicesTimeZones WHERE idDevices = @p0", idDevice);
             if (dt.Rows.Count == 0)
             {
+                schedule._block = null;
                 return true;
             }
             AccessTimeZone timeZone = new AccessTimeZone();
