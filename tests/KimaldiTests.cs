@@ -160,6 +160,8 @@ namespace Tests
         {
             Server.Sql("UPDATE Devices SET type = @p0, deviceType = 'ControlCardKimaldiKeyboard', autenticationType = 'User_Password'", type);
             Start();
+            _controller.Send("key Enter");
+            Assert.Equal("lcd Introduza o numero:", _controller.WaitLine("lcd Introduza"));
             foreach (string key in new[] { "1", "Enter", "1", "2", "3", "4", "Enter" })
             {
                 _controller.Send("key " + key);

@@ -120,8 +120,8 @@ namespace KimaldiKeyboardManager
         }
 
         /// <summary>
-        /// Closes the part typed: the user number of a user/password reader (then the password is asked), else the
-        /// password, which completes the entry.
+        /// Closes the part typed: the user number of a user/password reader (then the password is asked, or the number
+        /// again when none was read), else the password, which completes the entry.
         /// </summary>
         public void EnterCommand()
         {
@@ -134,7 +134,7 @@ namespace KimaldiKeyboardManager
                 int number;
                 _userNumber = int.TryParse(_keys.ToString(), out number) ? number : -1;
                 _keys.Clear();
-                _device.WriteToLCD(0, 0, "Introduza Password: ");
+                _device.WriteToLCD(0, 0, _userNumber == -1 ? DefaultLCDMessage : "Introduza Password: ");
                 return;
             }
             KeyboardInfoEventArgs args = new KeyboardInfoEventArgs();
